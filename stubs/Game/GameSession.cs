@@ -1,0 +1,279 @@
+// Stand-in for the host game itself: its boot, the ship scene it builds on each peer, the player
+// prefab, the stock items and input actions, and the player's hands as launcher commands.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using GameNetcodeStuff;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+public static class GameSession
+{
+    private static GameObject playerPrefab;
+    private static readonly List<Item> StockItems = new();
+
+    /// <summary>Starts the engine side of the game: the network manager, the stock input actions.</summary>
+    public static void Boot()
+    {
+        var network = new GameObject("NetworkManager");
+        UnityEngine.Object.DontDestroyOnLoad(network);
+        network.AddComponent<NetworkManager>();
+        InputSystem.actions = StockActions();
+        InputSystem.actions.Enable();
+        playerPrefab = PlayerPrefab();
+        NetworkManager.RegisterPrefab(playerPrefab);
+        StockItems.Add(StockItem("Walkie-talkie", 7, 12, .0f, typeof(WalkieTalkie), "GrabWalkieTalkie", "DropWalkieTalkie", "ThrowWalkieTalkie", "PocketWalkieTalkie"));
+        StockItems.Add(StockItem("Toilet paper", 21, 0, .05f, typeof(PhysicsProp), "GrabToiletPaper", "DropToiletPaper", null, null));
+    }
+
+    /// <summary>The host starts the session, loads the ship and spawns a player for each client.</summary>
+    public static void Host()
+    {
+        NetworkManager manager = NetworkManager.Singleton;
+        manager.StartHost();
+        LoadShip();
+        GameRpc.Register(manager);
+        foreach (ulong client in manager.ConnectedClientsIds) SpawnPlayer(client);
+        manager.OnClientConnectedCallback += SpawnPlayer;
+    }
+
+    /// <summary>A client loads the ship and connects; the host's objects arrive as spawns.</summary>
+    public static void Join()
+    {
+        LoadShip();
+        NetworkManager manager = NetworkManager.Singleton;
+        manager.StartClient();
+        GameRpc.Register(manager);
+    }
+
+    public static bool Connected => NetworkManager.Singleton && NetworkManager.Singleton.IsConnectedClient && LocalPlayer;
+    private static PlayerControllerB LocalPlayer => GameNetworkManager.Instance ? GameNetworkManager.Instance.localPlayerController : null;
+
+    private static void SpawnPlayer(ulong client)
+    {
+        GameObject player = UnityEngine.Object.Instantiate(playerPrefab, new Vector3(client * 1.5f, 0, 0), Quaternion.identity);
+        player.GetComponent<NetworkObject>().SpawnAsPlayerObject(client);
+    }
+
+    private static void LoadShip() => SceneManager.LoadScene("SampleSceneRelay", BuildShip);
+
+    private static void BuildShip()
+    {
+        var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        round.allItemsList.itemsList.AddRange(StockItems);
+        foreach (string clip in new[] { "PaperTurn1", "PaperTurn2" }) Clip(clip, .4f);
+        var terminal = new GameObject("Terminal").AddComponent<Terminal>();
+        terminal.buyableItemsList = StockItems.Where(item => item.creditsWorth > 0).ToArray();
+        foreach (Item item in terminal.buyableItemsList)
+            terminal.buyableItemInfo.Add(new TerminalNode { displayText = item.itemName.ToUpperInvariant() + "\n\n" });
+        new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        new GameObject("ShipBuildModeManager").AddComponent<ShipBuildModeManager>();
+        new GameObject("EventSystem").AddComponent<EventSystem>();
+        BuildHud();
+        var quickMenu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
+        quickMenu.menuContainer = new GameObject("MenuContainer");
+        quickMenu.menuContainer.transform.SetParent(quickMenu.transform, false);
+        new GameObject("KeybindsPanel").AddComponent<KepRemapPanel>().transform.SetParent(quickMenu.menuContainer.transform, false);
+        quickMenu.menuContainer.transform.Find("KeybindsPanel").gameObject.SetActive(false);
+        quickMenu.menuContainer.SetActive(false);
+        new GameObject("PlayerSettings").AddComponent<IngamePlayerSettings>();
+    }
+
+    private static void BuildHud()
+    {
+        var hud = new GameObject("HUDManager").AddComponent<HUDManager>();
+        var canvas = new GameObject("Systems/UI/Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+        var root = (RectTransform)canvas.transform;
+        root.pivot = new Vector2(.5f, .5f);
+        root.sizeDelta = new Vector2(1920, 1080);
+        root.anchoredPosition = new Vector2(960, 540);
+        RectTransform Rect(Transform parent, string name, Vector2 anchor, Vector2 position, Vector2 size)
+        {
+            var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+            rect.SetParent(parent, false);
+            rect.anchorMin = rect.anchorMax = anchor;
+            rect.anchoredPosition = position;
+            rect.sizeDelta = size;
+            return rect;
+        }
+        RectTransform inventory = Rect(root, "Inventory", new Vector2(.5f, 0), new Vector2(0, 60), new Vector2(420, 100));
+        hud.Inventory = new HUDElement { canvasGroup = inventory.gameObject.AddComponent<CanvasGroup>(), targetAlpha = .13f };
+        hud.itemSlotIconFrames = new Image[4];
+        hud.itemSlotIcons = new Image[4];
+        for (int slot = 0; slot < 4; slot++)
+        {
+            RectTransform frame = Rect(inventory, "Slot" + slot, new Vector2(.5f, .5f), new Vector2((slot - 1.5f) * 90, 0), new Vector2(76, 76));
+            hud.itemSlotIconFrames[slot] = frame.gameObject.AddComponent<Image>();
+            RectTransform icon = Rect(frame, "Icon", new Vector2(.5f, .5f), Vector2.zero, new Vector2(60, 60));
+            hud.itemSlotIcons[slot] = icon.gameObject.AddComponent<Image>();
+            hud.itemSlotIcons[slot].enabled = false;
+        }
+        var belt = Rect(root, "BeltBagUI", new Vector2(.5f, .5f), Vector2.zero, new Vector2(300, 80)).gameObject.AddComponent<BeltBagInventoryUI>();
+        belt.inventorySlots = new[] { Rect(belt.transform, "BeltSlot", new Vector2(.5f, .5f), Vector2.zero, new Vector2(70, 70)).gameObject.AddComponent<Image>() };
+        belt.gameObject.SetActive(false);
+        hud.controlTipLines = Enumerable.Range(0, 4).Select(line =>
+            Rect(root, "ControlTip" + line, new Vector2(1, 1), new Vector2(-200, -40 - line * 30), new Vector2(360, 28)).gameObject.AddComponent<TextMeshProUGUI>()).ToArray();
+        hud.cursorIcon = Rect(root, "CursorIcon", new Vector2(.5f, .5f), Vector2.zero, new Vector2(24, 24)).gameObject.AddComponent<Image>();
+        hud.cursorTip = Rect(root, "CursorTip", new Vector2(.5f, .5f), new Vector2(0, -40), new Vector2(300, 28)).gameObject.AddComponent<TextMeshProUGUI>();
+        hud.sprintMeterUI = Rect(root, "SprintMeter", new Vector2(0, 1), new Vector2(90, -90), new Vector2(120, 120)).gameObject.AddComponent<Image>();
+        hud.sprintMeterUI.type = Image.Type.Filled;
+        hud.weightCounter = Rect(root, "WeightCounter", new Vector2(0, 1), new Vector2(90, -170), new Vector2(120, 30)).gameObject.AddComponent<TextMeshProUGUI>();
+        hud.weightCounter.text = "0 lb";
+        hud.handOpenCursorTex = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "HandOpen" };
+        hud.handClosedCursorTex = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "HandClosed" };
+    }
+
+    private static AudioClip Clip(string name, float seconds)
+    {
+        return name == null ? null : AudioClip.Create(name, (int)(seconds * 44100), 1, 44100, false);
+    }
+
+    private static Item StockItem(string name, int id, int price, float weight, Type prop, string grab, string drop, string toss, string pocket)
+    {
+        Item item = ScriptableObject.CreateInstance<Item>();
+        item.name = item.itemName = name;
+        item.itemId = id; item.creditsWorth = price; item.weight = 1 + weight;
+        item.grabSFX = Clip(grab, .3f); item.dropSFX = Clip(drop, .3f); item.throwSFX = Clip(toss, .3f); item.pocketSFX = Clip(pocket, .2f);
+        item.toolTips = new string[0];
+        var prefab = new GameObject(name) { asset = true };
+        prefab.AddComponent<NetworkObject>();
+        prefab.AddComponent<AudioSource>();
+        prefab.AddComponent<BoxCollider>().size = new Vector3(.1f, .2f, .1f);
+        var grabbable = (GrabbableObject)prefab.AddComponent(prop);
+        grabbable.itemProperties = item;
+        grabbable.propColliders = prefab.GetComponents<Collider>();
+        item.spawnPrefab = prefab;
+        NetworkManager.RegisterPrefab(prefab);
+        return item;
+    }
+
+    private static InputActionAsset StockActions()
+    {
+        InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
+        asset.name = "InputActions";
+        InputActionMap movement = asset.AddActionMap("Movement");
+        foreach (string name in new[] { "Move", "Sprint", "Jump", "Crouch", "Interact", "ScrollMouse", "UseUtilitySlot", "OpenMenu" })
+            movement.AddAction(name, InputActionType.Button, name switch
+            {
+                "Sprint" => "<Keyboard>/leftShift", "Jump" => "<Keyboard>/space", "Crouch" => "<Keyboard>/leftCtrl",
+                "Interact" => "<Keyboard>/e", "OpenMenu" => "<Keyboard>/escape", _ => null,
+            });
+        movement.AddAction("ActivateItem", InputActionType.Button, "<Mouse>/leftButton").AddBinding("<Gamepad>/rightTrigger");
+        movement.AddAction("Discard", InputActionType.Button, "<Keyboard>/g").AddBinding("<Gamepad>/buttonEast");
+        return asset;
+    }
+
+    /// <summary>The player object: body with a right hand, head, and the camera with the first-person hand.</summary>
+    private static GameObject PlayerPrefab()
+    {
+        var player = new GameObject("Player") { asset = true };
+        player.AddComponent<NetworkObject>();
+        var controller = player.AddComponent<PlayerControllerB>();
+        controller.itemAudio = player.AddComponent<AudioSource>();
+        controller.playerBodyAnimator = player.AddComponent<Animator>();
+        Transform Child(Transform parent, string name, Vector3 position)
+        {
+            var child = new GameObject(name).transform;
+            child.SetParent(parent, false);
+            child.localPosition = position;
+            return child;
+        }
+        Transform Hand(Transform parent, Vector3 position, string holder)
+        {
+            Transform hand = Child(parent, "hand.R", position);
+            for (int finger = 1; finger <= 3; finger++)
+            {
+                Transform root = Child(hand, $"finger{finger}.R", new Vector3(.03f - finger * .015f, 0, .03f));
+                Transform joint = Child(root, $"finger{finger}.R.001", new Vector3(0, 0, .02f));
+                Child(joint, $"finger{finger}.R.001_end", new Vector3(0, 0, .04f));
+            }
+            return Child(hand, holder, new Vector3(0, 0, .05f));
+        }
+        controller.serverItemHolder = Hand(Child(player.transform, "ScavengerModel", Vector3.zero), new Vector3(.25f, 1.1f, .3f), "ServerItemHolder");
+        controller.playerGlobalHead = Child(player.transform, "PlayerGlobalHead", new Vector3(0, 1.6f, 0));
+        controller.headCostumeContainer = Child(controller.playerGlobalHead, "HeadCostumeContainer", Vector3.zero);
+        Transform camera = Child(player.transform, "MainCamera", new Vector3(0, 1.6f, 0));
+        controller.gameplayCamera = camera.gameObject.AddComponent<Camera>();
+        controller.localItemHolder = Hand(Child(camera, "ScavengerArms", Vector3.zero), new Vector3(.2f, -.3f, .4f), "LocalItemHolder");
+        return player;
+    }
+
+    /// <summary>Runs one of the player's commands on this peer and returns what it shows.</summary>
+    public static string Run(string line)
+    {
+        string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return string.Empty;
+        PlayerControllerB player = LocalPlayer;
+        string rest = string.Join(" ", words.Skip(1));
+        switch (words[0])
+        {
+            case "state": return State();
+            case "buy":
+                Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+                int index = Array.FindIndex(terminal.buyableItemsList, item => string.Equals(item.itemName, rest, StringComparison.OrdinalIgnoreCase));
+                if (index < 0) return "The terminal has no item named " + rest;
+                GameRpc.ToServer(player, GameRpc.Buy, (ulong)index);
+                return $"Ordered {terminal.buyableItemsList[index].itemName}";
+            case "grab":
+                if (!player.AimAt(rest)) return "No " + rest + " to grab";
+                player.BeginGrabObject();
+                return "Grabbing " + rest;
+            case "slot": player.SwitchItemSlot(int.Parse(words[1], CultureInfo.InvariantCulture)); return "Slot " + words[1];
+            case "press": Keyboard.current.SetButton(words[1], true); return "Pressed " + words[1];
+            case "release": Keyboard.current.SetButton(words[1], false); return "Released " + words[1];
+            case "mouse": Mouse.current.MoveTo(new Vector2(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture))); return "Mouse at " + rest;
+            case "down": Mouse.current.SetButton("leftButton", true); return "Mouse down";
+            case "up": Mouse.current.SetButton("leftButton", false); return "Mouse up";
+            case "focus": EngineLoop.Focus(words[1] == "on"); return "Focus " + words[1];
+            case "die": player.KillPlayer(); return "Dying";
+            default: return "Unknown command: " + line;
+        }
+    }
+
+    internal static void BuyServer(PlayerControllerB buyer, int index)
+    {
+        Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+        if ((uint)index >= terminal.buyableItemsList.Length) return;
+        Item item = terminal.buyableItemsList[index];
+        if (terminal.groupCredits < item.creditsWorth) return;
+        terminal.groupCredits -= item.creditsWorth;
+        Vector3 beside = buyer.transform.position + buyer.transform.right * .5f + Vector3.up * item.verticalOffset;
+        GameObject bought = UnityEngine.Object.Instantiate(item.spawnPrefab, beside, Quaternion.Euler(item.restingRotation));
+        bought.GetComponent<NetworkObject>().Spawn();
+        GameRpc.ToClients(buyer, GameRpc.Bought, (ulong)terminal.groupCredits);
+    }
+
+    /// <summary>What the local player would see, as text.</summary>
+    public static string State()
+    {
+        var text = new StringBuilder();
+        PlayerControllerB player = LocalPlayer;
+        HUDManager hud = HUDManager.Instance;
+        Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+        if (!player) return "no local player";
+        text.AppendLine($"player {player.actualClientId}: health={player.health} dead={player.isPlayerDead} stamina={player.sprintMeter:F2} weight={hud.weightCounter.text}");
+        text.AppendLine("hotbar: " + string.Join(" | ", player.ItemSlots.Select((item, slot) =>
+            $"[{slot}{(slot == player.currentItemSlot ? "*" : "")}] {(item ? item.itemProperties.itemName : "-")}{(hud.itemSlotIcons[slot].enabled ? " (icon)" : "")}")));
+        GrabbableObject held = player.currentlyHeldObjectServer;
+        text.AppendLine("held: " + (held ? $"{held.itemProperties.itemName} at {held.transform.position:F3}" : "-"));
+        text.AppendLine("tips: " + string.Join(" | ", hud.controlTipLines.Select(line => string.IsNullOrEmpty(line.text) ? "-" : line.text)));
+        text.AppendLine($"credits: {terminal.groupCredits}");
+        text.AppendLine("store: " + string.Join(" | ", terminal.buyableItemsList.Select((item, i) =>
+            $"{item.itemName} {item.creditsWorth} credits \"{terminal.buyableItemInfo[i]?.displayText?.Replace("\n", "\\n")}\"")));
+        text.AppendLine("items: " + string.Join(" | ", UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(item => item.IsSpawned).Select(item =>
+            $"{item.itemProperties.itemName}#{item.NetworkObjectId} held={item.isHeld} pocketed={item.isPocketed} by={(item.playerHeldBy ? item.playerHeldBy.actualClientId.ToString() : "-")} grab={Label(item.itemProperties.grabSFX)}/{Label(item.itemProperties.throwSFX)}/{Label(item.itemProperties.dropSFX)}")));
+        text.AppendLine("sounds: " + (AudioSource.Started.Count == 0 ? "-" : string.Join(" | ", AudioSource.Started)));
+        AudioSource.Started.Clear();
+        return text.ToString();
+    }
+
+    private static string Label(AudioClip clip) => clip ? clip.name : "none";
+}
