@@ -18,6 +18,7 @@ public static class GameSession
 {
     private static GameObject playerPrefab;
     private static readonly List<Item> StockItems = new();
+    private static readonly HashSet<GameObject> HudParts = new();
 
     /// <summary>Starts the engine side of the game: the network manager, the stock input actions.</summary>
     public static void Boot()
@@ -58,6 +59,7 @@ public static class GameSession
 
     private static void SpawnPlayer(ulong client)
     {
+        if (client != NetworkManager.ServerClientId) GameRpc.SyncHeld(client);
         GameObject player = UnityEngine.Object.Instantiate(playerPrefab, new Vector3(client * 1.5f, 0, 0), Quaternion.identity);
         player.GetComponent<NetworkObject>().SpawnAsPlayerObject(client);
     }
@@ -127,6 +129,7 @@ public static class GameSession
         hud.sprintMeterUI.type = Image.Type.Filled;
         hud.weightCounter = Rect(root, "WeightCounter", new Vector2(0, 1), new Vector2(90, -170), new Vector2(120, 30)).gameObject.AddComponent<TextMeshProUGUI>();
         hud.weightCounter.text = "0 lb";
+        foreach (Transform part in root.GetComponentsInChildren<Transform>(true)) HudParts.Add(part.gameObject);
         hud.handOpenCursorTex = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "HandOpen" };
         hud.handClosedCursorTex = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "HandClosed" };
     }
@@ -270,9 +273,24 @@ public static class GameSession
             $"{item.itemName} {item.creditsWorth} credits \"{terminal.buyableItemInfo[i]?.displayText?.Replace("\n", "\\n")}\"")));
         text.AppendLine("items: " + string.Join(" | ", UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(item => item.IsSpawned).Select(item =>
             $"{item.itemProperties.itemName}#{item.NetworkObjectId} held={item.isHeld} pocketed={item.isPocketed} by={(item.playerHeldBy ? item.playerHeldBy.actualClientId.ToString() : "-")} grab={Label(item.itemProperties.grabSFX)}/{Label(item.itemProperties.throwSFX)}/{Label(item.itemProperties.dropSFX)}")));
+        text.AppendLine($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : "")} inventory alpha={hud.Inventory.canvasGroup.alpha:F2} special menu={player.inSpecialMenu}");
+        text.AppendLine("hotbar on screen: " + string.Join(" | ", hud.itemSlotIconFrames.Select(frame => $"{frame.name} at {ScreenCenter(frame)}")));
+        var ui = hud.itemSlotIconFrames[0].GetComponentInParent<Canvas>().GetComponentsInChildren<Graphic>()
+            .Where(graphic => !HudParts.Contains(graphic.gameObject)).Select(graphic => $"{graphic.name} at {ScreenCenter(graphic)}{(graphic.enabled ? "" : " hidden")}");
+        text.AppendLine("ui: " + (ui.Any() ? string.Join(" | ", ui) : "-"));
         text.AppendLine("sounds: " + (AudioSource.Started.Count == 0 ? "-" : string.Join(" | ", AudioSource.Started)));
         AudioSource.Started.Clear();
         return text.ToString();
+    }
+
+    /// <summary>The middle of what a graphic draws, in screen pixels.</summary>
+    private static string ScreenCenter(Graphic graphic)
+    {
+        VertexHelper mesh = graphic.BuildMesh();
+        if (mesh.currentVertCount == 0) return "-";
+        var bounds = new Bounds(graphic.transform.TransformPoint(mesh.Vertices[0].position), Vector3.zero);
+        foreach (UIVertex vertex in mesh.Vertices) bounds.Encapsulate(graphic.transform.TransformPoint(vertex.position));
+        return $"({bounds.center.x:F0}, {bounds.center.y:F0}) size {bounds.size.x:F0}x{bounds.size.y:F0}";
     }
 
     private static string Label(AudioClip clip) => clip ? clip.name : "none";

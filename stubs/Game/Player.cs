@@ -130,6 +130,20 @@ namespace GameNetcodeStuff
             currentlyGrabbingObject = null;
         }
 
+        /// <summary>A joining client learns what each player already carries, slot by slot.</summary>
+        internal void SyncHeldItem(GrabbableObject item, int slot, int selected)
+        {
+            item.isHeld = true; item.hasBeenHeld = true; item.heldByPlayerOnServer = true;
+            item.playerHeldBy = this;
+            item.parentObject = serverItemHolder;
+            item.EnablePhysics(false);
+            ItemSlots[slot] = item;
+            carryWeight += Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f);
+            currentItemSlot = selected;
+            if (slot == selected) { currentlyHeldObjectServer = item; isHoldingObject = true; item.EquipItem(); }
+            else item.PocketItem();
+        }
+
         internal int FirstEmptyItemSlot()
         {
             if (!ItemSlots[currentItemSlot]) return currentItemSlot;
@@ -160,6 +174,7 @@ namespace GameNetcodeStuff
             {
                 HUDManager.Instance.ClearControlTips();
                 HUDManager.Instance.ShowSlot(this, slot);
+                HUDManager.Instance.UpdateWeightCounter();
             }
             if (!item) return;
             item.playerHeldBy = this;
@@ -189,7 +204,12 @@ namespace GameNetcodeStuff
             dropObject.DiscardItem();
             dropObject.Drop(targetFloorPosition);
             dropObject.isInElevator = droppedInElevator; dropObject.isInShipRoom = droppedInShipRoom;
-            if (IsOwner && HUDManager.Instance) { HUDManager.Instance.ClearControlTips(); HUDManager.Instance.ShowSlot(this, currentItemSlot); }
+            if (IsOwner && HUDManager.Instance)
+            {
+                HUDManager.Instance.ClearControlTips();
+                HUDManager.Instance.ShowSlot(this, currentItemSlot);
+                HUDManager.Instance.UpdateWeightCounter();
+            }
         }
 
         public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject)

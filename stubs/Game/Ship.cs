@@ -167,7 +167,8 @@ public class IngamePlayerSettings : MonoBehaviour
 /// </summary>
 internal static class GameRpc
 {
-    internal const byte Grab = 1, Grabbed = 2, Switch = 3, Switched = 4, Throw = 5, Thrown = 6, Buy = 7, Bought = 8, Health = 9, Kill = 10, Killed = 11;
+    internal const byte Grab = 1, Grabbed = 2, Switch = 3, Switched = 4, Throw = 5, Thrown = 6, Buy = 7, Bought = 8, Health = 9, Kill = 10, Killed = 11,
+        HealthSet = 12, Held = 13;
     private const string ServerName = "game.rpc.server", ClientName = "game.rpc.client";
 
     internal static void Register(NetworkManager manager)
@@ -179,7 +180,15 @@ internal static class GameRpc
     internal static void ToServer(PlayerControllerB player, byte call, params ulong[] args) => Send(player, call, args, true);
     internal static void ToClients(PlayerControllerB player, byte call, params ulong[] args) => Send(player, call, args, false);
 
-    private static void Send(PlayerControllerB player, byte call, ulong[] args, bool toServer)
+    /// <summary>Server only: tells a client that just joined what every player already carries.</summary>
+    internal static void SyncHeld(ulong client)
+    {
+        foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
+            for (int slot = 0; slot < player.ItemSlots.Length; slot++)
+                if (player.ItemSlots[slot]) Send(player, Held, new[] { player.ItemSlots[slot].NetworkObjectId, (ulong)slot, (ulong)player.currentItemSlot }, false, client);
+    }
+
+    private static void Send(PlayerControllerB player, byte call, ulong[] args, bool toServer, ulong? only = null)
     {
         NetworkManager manager = NetworkManager.Singleton;
         using var writer = new FastBufferWriter(16 + args.Length * 8, Allocator.Temp);
@@ -190,7 +199,8 @@ internal static class GameRpc
         if (toServer) manager.CustomMessagingManager.SendNamedMessage(ServerName, NetworkManager.ServerClientId, writer);
         else
         {
-            foreach (ulong client in manager.ConnectedClientsIds) manager.CustomMessagingManager.SendNamedMessage(ClientName, client, writer);
+            foreach (ulong client in manager.ConnectedClientsIds)
+                if (only == null || only == client) manager.CustomMessagingManager.SendNamedMessage(ClientName, client, writer);
         }
     }
 
@@ -223,8 +233,9 @@ internal static class GameRpc
                 break;
             case Buy: GameSession.BuyServer(player, (int)args[0]); break;
             case Bought: UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits = (int)args[0]; break;
-            case Health: if (!player.IsOwner) player.health = (int)args[0]; ToClients(player, 12, args); break;
-            case 12: if (!player.IsOwner) player.health = (int)args[0]; break;
+            case Health: ToClients(player, HealthSet, args); break;
+            case HealthSet: if (!player.IsOwner) player.health = (int)args[0]; break;
+            case Held: if (Item(args[0]) is { } carried) player.SyncHeldItem(carried, (int)args[1], (int)args[2]); break;
             case Kill: ToClients(player, Killed); break;
             case Killed: player.Died(); break;
         }

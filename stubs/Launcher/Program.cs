@@ -46,6 +46,16 @@ internal static class Program
                 for (int i = 0; i < 120 && !client.Connected; i++) Step();
                 Console.WriteLine(client.Connected ? "Client joined" : "Client could not join");
                 return;
+            case "click":
+                Console.Write(Indent(host.Run("down"), ""));
+                Step();
+                Console.Write(Indent(host.Run("up"), ""));
+                break;
+            case "client" when client != null && words.Length > 1 && words[1] == "click":
+                Console.Write(Indent(client.Run("down"), "client| "));
+                Step();
+                Console.Write(Indent(client.Run("up"), "client| "));
+                break;
             case "client" when client != null && words.Length > 1:
                 Console.Write(Indent(client.Run(words[1]), "client| "));
                 break;

@@ -394,6 +394,7 @@ namespace Unity.Netcode
             network.OwnerClientId = owner;
             network.IsSpawned = true;
             SpawnManager.SpawnedObjects[id] = network;
+            foreach (NetworkBehaviour behaviour in network.Behaviours) _ = behaviour.Variables;
             if (network.isPlayerObject && clients.TryGetValue(owner, out NetworkClient client)) client.PlayerObject = network;
         }
 
