@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using GameNetcodeStuff;
@@ -11,6 +12,8 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -19,10 +22,12 @@ public static class GameSession
     private static GameObject playerPrefab;
     private static readonly List<Item> StockItems = new();
     private static readonly HashSet<GameObject> HudParts = new();
+    private static string saveFile;
 
     /// <summary>Starts the engine side of the game: the network manager, the stock input actions.</summary>
-    public static void Boot()
+    public static void Boot(string folder)
     {
+        saveFile = Path.Combine(folder, "LCSaveFile1.txt");
         var network = new GameObject("NetworkManager");
         UnityEngine.Object.DontDestroyOnLoad(network);
         network.AddComponent<NetworkManager>();
@@ -66,6 +71,30 @@ public static class GameSession
 
     private static void LoadShip() => SceneManager.LoadScene("SampleSceneRelay", BuildShip);
 
+    private static void Wall(string name, Vector3 center, Vector3 size, string layer)
+    {
+        var wall = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
+        wall.transform.position = center;
+        wall.AddComponent<BoxCollider>().size = size;
+    }
+
+    /// <summary>The ship lands: the moon scene, with a wall outside, loads beside the ship.</summary>
+    internal static void Landed()
+    {
+        if (!StartOfRound.Instance.inShipPhase) return;
+        StartOfRound.Instance.inShipPhase = false;
+        SceneManager.LoadScene("Level1Experimentation", () => Wall("Rock wall", new Vector3(20, 3, 30), new Vector3(.5f, 6, 24), "Colliders"), LoadSceneMode.Additive);
+    }
+
+    /// <summary>The ship takes off with everyone aboard, leaves the moon and is ready to land again.</summary>
+    internal static void Orbited()
+    {
+        if (StartOfRound.Instance.inShipPhase) return;
+        foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts) player.MoveTo(new Vector3(player.actualClientId * 1.5f, 0, 0));
+        SceneManager.UnloadSceneAsync("Level1Experimentation");
+        StartOfRound.Instance.SetShipReadyToLand();
+    }
+
     private static void BuildShip()
     {
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
@@ -87,6 +116,18 @@ public static class GameSession
         quickMenu.menuContainer.transform.Find("KeybindsPanel").gameObject.SetActive(false);
         quickMenu.menuContainer.SetActive(false);
         new GameObject("PlayerSettings").AddComponent<IngamePlayerSettings>();
+        quickMenu.keybindsPanel = quickMenu.menuContainer.GetComponentInChildren<KepRemapPanel>(true);
+        foreach (float side in new[] { -1f, 1f })
+        {
+            Wall("Ship wall", new Vector3(6.2f * side, 2.5f, 0), new Vector3(.4f, 5, 16.8f), "Room");
+            Wall("Ship wall", new Vector3(0, 2.5f, 8.2f * side), new Vector3(12.8f, 5, .4f), "Room");
+        }
+        Wall("Ship partition", new Vector3(3, 2, 0), new Vector3(.2f, 4, 16), "Room");
+        var fog = ScriptableObject.CreateInstance<Fog>();
+        var profile = ScriptableObject.CreateInstance<VolumeProfile>();
+        profile.name = "SkyAndFogSettings";
+        profile.components.Add(fog);
+        new GameObject("Sky and Fog Global Volume").AddComponent<Volume>().sharedProfile = profile;
     }
 
     private static void BuildHud()
@@ -205,6 +246,7 @@ public static class GameSession
         controller.headCostumeContainer = Child(controller.playerGlobalHead, "HeadCostumeContainer", Vector3.zero);
         Transform camera = Child(player.transform, "MainCamera", new Vector3(0, 1.6f, 0));
         controller.gameplayCamera = camera.gameObject.AddComponent<Camera>();
+        camera.gameObject.AddComponent<HDAdditionalCameraData>();
         controller.localItemHolder = Hand(Child(camera, "ScavengerArms", Vector3.zero), new Vector3(.2f, -.3f, .4f), "LocalItemHolder");
         return player;
     }
@@ -237,8 +279,66 @@ public static class GameSession
             case "up": Mouse.current.SetButton("leftButton", false); return "Mouse up";
             case "focus": EngineLoop.Focus(words[1] == "on"); return "Focus " + words[1];
             case "die": player.KillPlayer(); return "Dying";
+            case "move":
+                var to = new Vector3(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture), float.Parse(words[3], CultureInfo.InvariantCulture));
+                GameRpc.ToServer(player, GameRpc.Move, to.Bits());
+                return "Moving to " + rest;
+            case "land" or "orbit":
+                if (!NetworkManager.Singleton.IsServer) return "Only the host pulls the ship's lever";
+                GameRpc.ToClients(player, words[0] == "land" ? GameRpc.Land : GameRpc.Orbit);
+                return words[0] == "land" ? "Landing" : "Going back to orbit";
+            case "save": return Save();
+            case "load": return Load();
+            case "menu":
+                if (player.quickMenuManager.isMenuOpen) player.quickMenuManager.CloseQuickMenu();
+                else player.quickMenuManager.OpenQuickMenu();
+                return "Quick menu " + (player.quickMenuManager.isMenuOpen ? "open" : "closed");
+            case "keybinds":
+                if (!player.quickMenuManager.isMenuOpen) return "Open the quick menu first";
+                player.quickMenuManager.keybindsPanel.gameObject.SetActive(true);
+                return "Keybinds panel open";
+            case "rebind":
+                InputAction action = InputActionAsset.All.Select(asset => asset.FindAction(words[1])).FirstOrDefault(found => found != null);
+                if (action == null) return "No action " + words[1];
+                action.ApplyBindingOverride(0, words[2]);
+                UnityEngine.Object.FindObjectOfType<IngamePlayerSettings>()?.SaveChangedSettings();
+                return $"{action.name} bound to {action.GetBindingDisplayString(0)}";
+            case "controller": StartOfRound.Instance.localPlayerUsingController = words[1] == "on"; return "Controller " + words[1];
+            case "leave": NetworkManager.Singleton.Shutdown(); return "Left the game";
             default: return "Unknown command: " + line;
         }
+    }
+
+    /// <summary>The host writes the ship's items; an item whose kind keeps a value saves it too.</summary>
+    private static string Save()
+    {
+        if (!NetworkManager.Singleton.IsServer) return "Only the host saves";
+        var lines = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(item => item.IsSpawned && (item.isInShipRoom || item.isInElevator))
+            .Select(item => string.Join(" ", item.itemProperties.itemId, item.transform.position.x, item.transform.position.y, item.transform.position.z,
+                item.itemProperties.saveItemVariable ? item.GetItemDataToSave() : 0)).ToArray();
+        File.WriteAllLines(saveFile, lines);
+        return $"Saved {lines.Length} items";
+    }
+
+    /// <summary>The host spawns the saved items in the ship and hands each its saved value.</summary>
+    private static string Load()
+    {
+        if (!NetworkManager.Singleton.IsServer || !File.Exists(saveFile)) return "Nothing to load";
+        int count = 0;
+        foreach (string line in File.ReadAllLines(saveFile))
+        {
+            int[] id = { int.Parse(line.Split(' ')[0], CultureInfo.InvariantCulture) };
+            float[] p = line.Split(' ').Skip(1).Take(3).Select(part => float.Parse(part, CultureInfo.InvariantCulture)).ToArray();
+            Item item = StartOfRound.Instance.allItemsList.itemsList.Find(known => known.itemId == id[0]);
+            if (!item) continue;
+            GameObject loaded = UnityEngine.Object.Instantiate(item.spawnPrefab, new Vector3(p[0], p[1], p[2]), Quaternion.Euler(item.restingRotation));
+            var grabbable = loaded.GetComponent<GrabbableObject>();
+            grabbable.isInShipRoom = grabbable.isInElevator = true;
+            loaded.GetComponent<NetworkObject>().Spawn();
+            if (item.saveItemVariable) grabbable.LoadItemSaveData(int.Parse(line.Split(' ')[4], CultureInfo.InvariantCulture));
+            count++;
+        }
+        return $"Loaded {count} items";
     }
 
     internal static void BuyServer(PlayerControllerB buyer, int index)
@@ -250,6 +350,7 @@ public static class GameSession
         terminal.groupCredits -= item.creditsWorth;
         Vector3 beside = buyer.transform.position + buyer.transform.right * .5f + Vector3.up * item.verticalOffset;
         GameObject bought = UnityEngine.Object.Instantiate(item.spawnPrefab, beside, Quaternion.Euler(item.restingRotation));
+        bought.GetComponent<GrabbableObject>().isInShipRoom = bought.GetComponent<GrabbableObject>().isInElevator = true;
         bought.GetComponent<NetworkObject>().Spawn();
         GameRpc.ToClients(buyer, GameRpc.Bought, (ulong)terminal.groupCredits);
     }
@@ -278,6 +379,16 @@ public static class GameSession
         var ui = hud.itemSlotIconFrames[0].GetComponentInParent<Canvas>().GetComponentsInChildren<Graphic>()
             .Where(graphic => !HudParts.Contains(graphic.gameObject)).Select(graphic => $"{graphic.name} at {ScreenCenter(graphic)}{(graphic.enabled ? "" : " hidden")}");
         text.AppendLine("ui: " + (ui.Any() ? string.Join(" | ", ui) : "-"));
+        text.AppendLine($"ship: {(StartOfRound.Instance.inShipPhase ? "in orbit" : "landed")}, player at {player.transform.position:F1}{(player.isInHangarShipRoom ? " in the ship" : "")}{(player.isInsideFactory ? " in the facility" : "")}, quick menu {(player.quickMenuManager.isMenuOpen ? "open" : "closed")}");
+        text.AppendLine("actions: " + string.Join(", ", InputSystem.actions.actionMaps.SelectMany(map => map.actions).Select(a => a.name + (a.enabled ? "+" : "-"))));
+        text.AppendLine("lights: " + Join(UnityEngine.Object.FindObjectsOfType<Light>().Select(light => $"{light.name} intensity={light.intensity:F2}")));
+        text.AppendLine("particles: " + Join(UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Where(p => p.particleCount > 0).Select(p => $"{p.name}={p.particleCount}")));
+        text.AppendLine("worn: " + Join(StartOfRound.Instance.allPlayerScripts.SelectMany(p => Worn(p))));
+        text.AppendLine("network: " + Join(NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values
+            .Where(o => !o.GetComponent<GrabbableObject>() && !o.GetComponent<PlayerControllerB>()).Select(Describe)));
+        text.AppendLine("fog volumes: " + Join(UnityEngine.Object.FindObjectsOfType<LocalVolumetricFog>().Select(f =>
+            $"{f.name} at {f.transform.position:F1} size {f.parameters.size:F1} meanFreePath={f.parameters.meanFreePath:F2}")));
+        text.AppendLine("camera fog: " + HDRenderPipeline.Current.LastFrame);
         text.AppendLine("sounds: " + (AudioSource.Started.Count == 0 ? "-" : string.Join(" | ", AudioSource.Started)));
         AudioSource.Started.Clear();
         return text.ToString();
@@ -291,6 +402,32 @@ public static class GameSession
         var bounds = new Bounds(graphic.transform.TransformPoint(mesh.Vertices[0].position), Vector3.zero);
         foreach (UIVertex vertex in mesh.Vertices) bounds.Encapsulate(graphic.transform.TransformPoint(vertex.position));
         return $"({bounds.center.x:F0}, {bounds.center.y:F0}) size {bounds.size.x:F0}x{bounds.size.y:F0}";
+    }
+
+    private static string Join(IEnumerable<string> parts) => parts.Any() ? string.Join(" | ", parts) : "-";
+
+    /// <summary>What a player carries on the head or camera that the player object did not come with.</summary>
+    private static IEnumerable<string> Worn(PlayerControllerB player)
+    {
+        var own = new HashSet<string>(playerPrefab.GetComponentsInChildren<Transform>(true).Select(t => t.name));
+        foreach (Transform part in new[] { player.gameplayCamera.transform, player.headCostumeContainer, player.playerGlobalHead })
+            foreach (Transform child in part)
+                if (!own.Contains(child.name) && child.gameObject.activeSelf)
+                    yield return $"player {player.actualClientId}: {child.name} [" + string.Join(", ", child.GetComponentsInChildren<Transform>().Skip(1)
+                        .Where(t => t.parent == child).Select(t => $"{t.name} {t.localScale.y:F3}")) + "]";
+    }
+
+    /// <summary>A spawned object's replicated values, as a network inspector shows them.</summary>
+    private static string Describe(NetworkObject network)
+    {
+        var values = network.Behaviours.SelectMany(behaviour => behaviour.Variables).Select(variable =>
+        {
+            object value = variable.GetType().GetProperty("Value").GetValue(variable);
+            var fields = value.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            return fields.Length == 0 || value.GetType().IsPrimitive ? $"{variable.Name}={value}"
+                : variable.Name + "{" + string.Join(" ", fields.Select(f => $"{f.Name}={(f.GetValue(value) is float x ? x.ToString("F3", CultureInfo.InvariantCulture) : f.GetValue(value))}")) + "}";
+        });
+        return $"{network.name}#{network.NetworkObjectId} " + string.Join(" ", values);
     }
 
     private static string Label(AudioClip clip) => clip ? clip.name : "none";

@@ -237,6 +237,15 @@ namespace GameNetcodeStuff
             if (health <= 0) KillPlayer();
         }
 
+        /// <summary>Where a player stands decides whether it is in the ship or the facility.</summary>
+        internal void MoveTo(Vector3 position)
+        {
+            transform.position = position;
+            isInHangarShipRoom = isInElevator = Mathf.Abs(position.x) < 6 && Mathf.Abs(position.z) < 8 && position.y < 5;
+            isInsideFactory = position.z > 100;
+            foreach (GrabbableObject item in ItemSlots) if (item) { item.isInShipRoom = isInHangarShipRoom; item.isInFactory = isInsideFactory; }
+        }
+
         internal void KillPlayer() { if (IsOwner && !isPlayerDead) GameRpc.ToServer(this, GameRpc.Kill); }
 
         internal void Died()

@@ -135,8 +135,26 @@ public class QuickMenuManager : MonoBehaviour
 {
     public bool isMenuOpen;
     public GameObject menuContainer;
-    public void OpenQuickMenu() { isMenuOpen = true; menuContainer.SetActive(true); }
-    public void CloseQuickMenu() { isMenuOpen = false; menuContainer.SetActive(false); }
+    public KepRemapPanel keybindsPanel;
+
+    public void OpenQuickMenu()
+    {
+        isMenuOpen = true;
+        menuContainer.SetActive(true);
+        Cursor.lockState = CursorLockMode.None;
+        Cursor.visible = true;
+    }
+
+    /// <summary>Closing the menu closes its panels too, and drops settings that were not saved.</summary>
+    public void CloseQuickMenu()
+    {
+        isMenuOpen = false;
+        keybindsPanel.gameObject.SetActive(false);
+        menuContainer.SetActive(false);
+        FindObjectOfType<IngamePlayerSettings>()?.DiscardChangedSettings();
+        Cursor.lockState = CursorLockMode.Locked;
+        Cursor.visible = false;
+    }
 }
 
 public class ShipBuildModeManager : NetworkBehaviour
@@ -147,18 +165,38 @@ public class ShipBuildModeManager : NetworkBehaviour
     public void CancelBuildMode(bool cancelBeforePlacement = true) => InBuildMode = false;
 }
 
+/// <summary>The keybinds panel of the quick menu: one row a stock action while it is shown.</summary>
 public class KepRemapPanel : MonoBehaviour
 {
     private void OnEnable() => LoadKeybindsUI();
     private void OnDisable() => UnloadKeybindsUI();
-    public void LoadKeybindsUI() { }
-    public void UnloadKeybindsUI() { }
+
+    public void LoadKeybindsUI()
+    {
+        foreach (UnityEngine.InputSystem.InputActionMap map in UnityEngine.InputSystem.InputSystem.actions.actionMaps)
+            foreach (UnityEngine.InputSystem.InputAction action in map.actions)
+                new GameObject("Keybind " + action.name).transform.SetParent(transform, false);
+    }
+
+    public void UnloadKeybindsUI()
+    {
+        foreach (Transform row in transform) Destroy(row.gameObject);
+    }
 }
 
+/// <summary>Binding changes are kept once saved; closing the menu drops the unsaved ones.</summary>
 public class IngamePlayerSettings : MonoBehaviour
 {
-    public void SaveChangedSettings() { }
-    public void DiscardChangedSettings() { }
+    public string savedBindings;
+    public bool changesNotApplied;
+
+    public void SaveChangedSettings()
+    {
+        savedBindings = UnityEngine.InputSystem.InputSystem.actions.SaveBindingOverridesAsJson();
+        changesNotApplied = false;
+    }
+
+    public void DiscardChangedSettings() => changesNotApplied = false;
 }
 
 /// <summary>
@@ -168,7 +206,7 @@ public class IngamePlayerSettings : MonoBehaviour
 internal static class GameRpc
 {
     internal const byte Grab = 1, Grabbed = 2, Switch = 3, Switched = 4, Throw = 5, Thrown = 6, Buy = 7, Bought = 8, Health = 9, Kill = 10, Killed = 11,
-        HealthSet = 12, Held = 13;
+        HealthSet = 12, Held = 13, Move = 14, Moved = 15, Land = 16, Orbit = 17;
     private const string ServerName = "game.rpc.server", ClientName = "game.rpc.client";
 
     internal static void Register(NetworkManager manager)
@@ -183,10 +221,15 @@ internal static class GameRpc
     /// <summary>Server only: tells a client that just joined what every player already carries.</summary>
     internal static void SyncHeld(ulong client)
     {
+        if (!StartOfRound.Instance.inShipPhase) Send(GameNetworkManager.Instance.localPlayerController, Land, new ulong[0], false, client);
+        foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
+            Send(player, Moved, player.transform.position.Bits(), false, client);
         foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
             for (int slot = 0; slot < player.ItemSlots.Length; slot++)
                 if (player.ItemSlots[slot]) Send(player, Held, new[] { player.ItemSlots[slot].NetworkObjectId, (ulong)slot, (ulong)player.currentItemSlot }, false, client);
     }
+
+    internal static ulong[] Bits(this Vector3 v) => new[] { (ulong)(uint)BitConverter.SingleToInt32Bits(v.x), (ulong)(uint)BitConverter.SingleToInt32Bits(v.y), (ulong)(uint)BitConverter.SingleToInt32Bits(v.z) };
 
     private static void Send(PlayerControllerB player, byte call, ulong[] args, bool toServer, ulong? only = null)
     {
@@ -236,6 +279,10 @@ internal static class GameRpc
             case Health: ToClients(player, HealthSet, args); break;
             case HealthSet: if (!player.IsOwner) player.health = (int)args[0]; break;
             case Held: if (Item(args[0]) is { } carried) player.SyncHeldItem(carried, (int)args[1], (int)args[2]); break;
+            case Move: ToClients(player, Moved, args); break;
+            case Moved: player.MoveTo(new Vector3(BitConverter.Int32BitsToSingle((int)args[0]), BitConverter.Int32BitsToSingle((int)args[1]), BitConverter.Int32BitsToSingle((int)args[2]))); break;
+            case Land: GameSession.Landed(); break;
+            case Orbit: GameSession.Orbited(); break;
             case Kill: ToClients(player, Killed); break;
             case Killed: player.Died(); break;
         }

@@ -14,7 +14,15 @@ namespace LethalCompanyInputUtils
     [BepInPlugin("com.rune580.LethalCompanyInputUtils", "LethalCompanyInputUtils", "0.7.14")]
     public sealed class LethalCompanyInputUtilsPlugin : BaseUnityPlugin
     {
-        private void Awake() => LethalCompanyInputUtils.Config.InputUtilsConfig.bindingOverridePriority = LethalCompanyInputUtils.Config.InputUtilsConfig.Priority.GlobalThenLocal;
+        private void Awake()
+        {
+            LethalCompanyInputUtils.Config.InputUtilsConfig.bindingOverridePriority = LethalCompanyInputUtils.Config.InputUtilsConfig.Priority.GlobalThenLocal;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, _) =>
+            {
+                foreach (KepRemapPanel panel in Resources.FindObjectsOfTypeAll<KepRemapPanel>())
+                    if (!panel.GetComponent<Components.RemapPanelKeys>()) panel.gameObject.AddComponent<Components.RemapPanelKeys>();
+            };
+        }
     }
 }
 
@@ -85,6 +93,22 @@ namespace LethalCompanyInputUtils.Utils
 
 namespace LethalCompanyInputUtils.Components
 {
+    /// <summary>
+    /// While the keybind panel is open its stock keys are off, so a key pressed to rebind does not act.
+    /// As in 0.7.14, closing the quick menu does not turn them on again.
+    /// </summary>
+    internal sealed class RemapPanelKeys : MonoBehaviour
+    {
+        private RemappableKey[] keys;
+
+        private void OnEnable()
+        {
+            keys = InputSystem.actions.actionMaps.SelectMany(map => map.actions)
+                .Select(action => new RemappableKey { ControlName = action.name, currentInput = InputActionReference.Create(action) }).ToArray();
+            Utils.RuntimeHelper.DisableKeys(keys);
+        }
+    }
+
     /// <summary>A rebind button of the keybind panel: the next key pressed becomes the binding.</summary>
     internal sealed class RebindButton : MonoBehaviour
     {

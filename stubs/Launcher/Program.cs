@@ -58,6 +58,7 @@ internal static class Program
                 break;
             case "client" when client != null && words.Length > 1:
                 Console.Write(Indent(client.Run(words[1]), "client| "));
+                if (words[1] == "leave") { Carry(client, host); client = null; }
                 break;
             default:
                 Console.Write(Indent(host.Run(line), ""));
@@ -114,7 +115,7 @@ internal static class Program
             peer.session = game.GetType("GameSession", true);
             Action<string> output = prefix == null ? Console.WriteLine : text => Console.WriteLine(prefix + text);
             peer.loop.GetField("Output").SetValue(null, output);
-            peer.Call(peer.session, "Boot");
+            peer.Call(peer.session, "Boot", gameDir);
             peer.Call(loader.GetType("BepInEx.Bootstrap.Chainloader", true), "Start", plugins, config);
             peer.Call(peer.session, prefix == null ? "Host" : "Join");
             return peer;

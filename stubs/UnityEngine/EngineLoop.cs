@@ -235,16 +235,29 @@ namespace UnityEngine.SceneManagement
         /// The game stand-in's scene load: the old scene's objects go, the builder makes the new
         /// scene's objects, and then sceneLoaded fires.
         /// </summary>
-        public static void LoadScene(string name, Action build)
+        public static void LoadScene(string name, Action build, LoadSceneMode mode = LoadSceneMode.Single)
         {
-            int old = ActiveHandle;
-            foreach (GameObject go in Object.Live.OfType<GameObject>().ToArray())
-                if (go && !go.transform.parent && go.sceneHandle == old && !go.asset) EngineLoop.DestroyNow(go);
-            sceneUnloaded?.Invoke(new Scene(old));
-            ActiveHandle = Names.Count + 1;
-            Names[ActiveHandle] = name;
+            if (mode == LoadSceneMode.Single) Unload(ActiveHandle);
+            int handle = Names.Keys.Max() + 1, previous = ActiveHandle;
+            Names[handle] = name;
+            ActiveHandle = handle;
             build();
-            sceneLoaded?.Invoke(new Scene(ActiveHandle), LoadSceneMode.Single);
+            if (mode == LoadSceneMode.Additive) ActiveHandle = previous;
+            sceneLoaded?.Invoke(new Scene(handle), mode);
+        }
+
+        /// <summary>Destroys the objects of an additively loaded scene and fires sceneUnloaded.</summary>
+        public static void UnloadSceneAsync(string name)
+        {
+            foreach (KeyValuePair<int, string> scene in Names.ToArray())
+                if (scene.Value == name && scene.Key > 1) { Unload(scene.Key); Names.Remove(scene.Key); }
+        }
+
+        private static void Unload(int handle)
+        {
+            foreach (GameObject go in Object.Live.OfType<GameObject>().ToArray())
+                if (go && !go.transform.parent && go.sceneHandle == handle && !go.asset) EngineLoop.DestroyNow(go);
+            sceneUnloaded?.Invoke(new Scene(handle));
         }
     }
 }

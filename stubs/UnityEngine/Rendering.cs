@@ -163,6 +163,8 @@ namespace UnityEngine.Rendering.HighDefinition
         private readonly List<LocalVolumetricFog> m_VisibleLocalVolumetricFogVolumes = new();
         /// <summary>The fog volumes seen on the last frame, for the launcher's state.</summary>
         internal IReadOnlyList<LocalVolumetricFog> Visible => m_VisibleLocalVolumetricFogVolumes;
+        /// <summary>The scene fog the gameplay camera was drawn with on the last frame, and after it.</summary>
+        internal string LastFrame { get; private set; } = "-";
 
         private void PrepareVisibleLocalVolumetricFogList(HDCamera hdCamera)
         {
@@ -171,6 +173,8 @@ namespace UnityEngine.Rendering.HighDefinition
                 .Where(fog => (fog.transform.position - hdCamera.camera.transform.position).sqrMagnitude < 64f * 64f));
         }
 
+        private static string Describe(Fog fog) => $"enabled={fog.enabled.value} volumetric={fog.enableVolumetricFog.value} meanFreePath={fog.meanFreePath.value:G4}";
+
         internal void Render()
         {
             foreach (Camera camera in Object.FindObjectsOfType<Camera>().Where(c => c.cameraType == CameraType.Game))
@@ -178,7 +182,10 @@ namespace UnityEngine.Rendering.HighDefinition
                 HDCamera hd = HDCamera.GetOrCreate(camera);
                 hd.Update();
                 PrepareVisibleLocalVolumetricFogList(hd);
+                string during = Describe(hd.volumeStack.GetComponent<Fog>());
                 RenderPipelineManager.EndCamera(camera);
+                if (camera.tag == "MainCamera")
+                    LastFrame = $"during render {during}, after {Describe(hd.volumeStack.GetComponent<Fog>())}, visible volumes {m_VisibleLocalVolumetricFogVolumes.Count}";
             }
         }
     }
