@@ -373,7 +373,7 @@ public static class GameSession
         text.AppendLine("store: " + string.Join(" | ", terminal.buyableItemsList.Select((item, i) =>
             $"{item.itemName} {item.creditsWorth} credits \"{terminal.buyableItemInfo[i]?.displayText?.Replace("\n", "\\n")}\"")));
         text.AppendLine("items: " + string.Join(" | ", UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(item => item.IsSpawned).Select(item =>
-            $"{item.itemProperties.itemName}#{item.NetworkObjectId} held={item.isHeld} pocketed={item.isPocketed} by={(item.playerHeldBy ? item.playerHeldBy.actualClientId.ToString() : "-")} grab={Label(item.itemProperties.grabSFX)}/{Label(item.itemProperties.throwSFX)}/{Label(item.itemProperties.dropSFX)}")));
+            $"{item.itemProperties.itemName}#{item.NetworkObjectId} held={item.isHeld} pocketed={item.isPocketed} by={(item.playerHeldBy ? item.playerHeldBy.actualClientId.ToString() : "-")} grab={Label(item.itemProperties.grabSFX)}/{Label(item.itemProperties.throwSFX)}/{Label(item.itemProperties.dropSFX)} {Describe(item.NetworkObject).Split(' ', 2).Last()}")));
         text.AppendLine($"cursor: {Cursor.lockState}{(Cursor.visible ? " visible" : "")} inventory alpha={hud.Inventory.canvasGroup.alpha:F2} special menu={player.inSpecialMenu}");
         text.AppendLine("hotbar on screen: " + string.Join(" | ", hud.itemSlotIconFrames.Select(frame => $"{frame.name} at {ScreenCenter(frame)}")));
         var ui = hud.itemSlotIconFrames[0].GetComponentInParent<Canvas>().GetComponentsInChildren<Graphic>()

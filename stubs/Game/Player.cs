@@ -61,12 +61,13 @@ namespace GameNetcodeStuff
             if (StartOfRound.Instance) StartOfRound.Instance.RemovePlayer(this);
         }
 
-        private bool CanAct => IsOwner && isPlayerControlled && !isPlayerDead && !inTerminalMenu && !inSpecialMenu
+        /// <summary>Slot switches and drops work in a special menu; item use does not.</summary>
+        private bool CanAct => IsOwner && isPlayerControlled && !isPlayerDead && !inTerminalMenu
             && !(quickMenuManager && quickMenuManager.isMenuOpen);
 
         private void ActivateItemPerformed(InputAction.CallbackContext context)
         {
-            if (CanAct && currentlyHeldObjectServer && !isGrabbingObjectAnimation)
+            if (CanAct && !inSpecialMenu && currentlyHeldObjectServer && !isGrabbingObjectAnimation)
             {
                 activatingItem = true;
                 currentlyHeldObjectServer.ItemActivate(true, true);
