@@ -33,6 +33,8 @@ public static class GameSession
         network.AddComponent<NetworkManager>();
         InputSystem.actions = StockActions();
         InputSystem.actions.Enable();
+        // Nothing sits in the utility slot yet, so the game keeps its key off.
+        InputSystem.actions.FindAction("UseUtilitySlot").Disable();
         playerPrefab = PlayerPrefab();
         NetworkManager.RegisterPrefab(playerPrefab);
         StockItems.Add(StockItem("Walkie-talkie", 7, 12, .0f, typeof(WalkieTalkie), "GrabWalkieTalkie", "DropWalkieTalkie", "ThrowWalkieTalkie", "PocketWalkieTalkie"));

@@ -59,6 +59,8 @@ namespace GameNetcodeStuff
                 inputAsset.FindAction("Discard").performed -= DiscardPerformed;
             }
             if (StartOfRound.Instance) StartOfRound.Instance.RemovePlayer(this);
+            // A player who leaves lets go of what it carried.
+            if (!NetworkManager.ShutdownInProgress) Died();
         }
 
         /// <summary>Slot switches and drops work in a special menu; item use does not.</summary>

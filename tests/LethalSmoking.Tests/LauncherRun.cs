@@ -36,12 +36,15 @@ internal static class LauncherRun
 
     internal static string NewGame() => Directory.CreateTempSubdirectory("lethalsmoking-").FullName;
 
-    /// <summary>A game folder whose plug-in config already holds these lines.</summary>
+    /// <summary>A game folder whose plug-in config (the host's and the client's) already holds these lines.</summary>
     internal static string Configured(string config)
     {
-        string game = NewGame(), folder = Path.Combine(game, "BepInEx", "config");
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "exampleauthor.lethalsmoking.cfg"), config.Replace("; ", "\n") + "\n");
+        string game = NewGame();
+        foreach (string peer in new[] { game, Path.Combine(game, "Client") })
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(peer, "BepInEx", "config")).FullName;
+            File.WriteAllText(Path.Combine(folder, "exampleauthor.lethalsmoking.cfg"), config.Replace("; ", "\n") + "\n");
+        }
         return game;
     }
 
