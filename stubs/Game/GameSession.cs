@@ -403,7 +403,8 @@ public static class GameSession
         if (mesh.currentVertCount == 0) return "-";
         var bounds = new Bounds(graphic.transform.TransformPoint(mesh.Vertices[0].position), Vector3.zero);
         foreach (UIVertex vertex in mesh.Vertices) bounds.Encapsulate(graphic.transform.TransformPoint(vertex.position));
-        return $"({bounds.center.x:F0}, {bounds.center.y:F0}) size {bounds.size.x:F0}x{bounds.size.y:F0}";
+        string fill = graphic is Image { type: Image.Type.Filled } image ? $" fill {image.fillAmount:F2}" : "";
+        return $"({bounds.center.x:F0}, {bounds.center.y:F0}) size {bounds.size.x:F0}x{bounds.size.y:F0}{fill}";
     }
 
     private static string Join(IEnumerable<string> parts) => parts.Any() ? string.Join(" | ", parts) : "-";
