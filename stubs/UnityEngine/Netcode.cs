@@ -167,9 +167,9 @@ namespace Unity.Netcode
         public bool DontDestroyWithOwner;
         public bool AutoObjectParentSync = true;
         [NonSerialized] internal bool isPlayerObject, spawning;
-        public ulong NetworkObjectId { get; internal set; }
-        public ulong OwnerClientId { get; internal set; }
-        public bool IsSpawned { get; internal set; }
+        [field: NonSerialized] public ulong NetworkObjectId { get; internal set; }
+        [field: NonSerialized] public ulong OwnerClientId { get; internal set; }
+        [field: NonSerialized] public bool IsSpawned { get; internal set; }
         public bool IsOwner => NetworkManager.Singleton && OwnerClientId == NetworkManager.Singleton.LocalClientId;
         public bool IsPlayerObject => isPlayerObject;
 
