@@ -61,6 +61,15 @@ public class SmokingJobTests
     }
 
     [Fact]
+    public void SessionEndsWhenTheSmokerLeaves()
+    {
+        string output = Play("join; " + Client(Cigarette + "; press j; release j; wait 0.5") + "; state; client leave; wait 0.3; state");
+        Assert.Contains("worn: player 1: Cigarette(Clone)", States(output)[0]);
+        Assert.Contains("network: -", States(output)[1]);
+        Assert.Contains("worn: -", States(output)[1]);
+    }
+
+    [Fact]
     public void J14_AshDropsAndTheEmberLightsAsConfigured()
     {
         string output = Play(Cigarette + "; press j; release j; wait 4; state",

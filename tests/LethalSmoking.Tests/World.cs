@@ -24,7 +24,7 @@ public sealed class World
         foreach (string file in new[] { "LethalSmoking.dll", "landenia.lethalsmoking.items" }) File.Copy(Path.Combine(bin, file), Path.Combine(own, file));
         GameSession.Boot(game);
         Chainloader.Start(plugins, Path.Combine(game, "config"));
-        if (Environment.GetEnvironmentVariable("LS_ROLE") == "client") GameSession.Join();
+        if (typeof(World).Assembly.GetName().Name!.EndsWith("ClientTests")) GameSession.Join();
         else GameSession.Host();
         Frames(2);
     }
