@@ -71,7 +71,6 @@ namespace UnityEngine
         public Shader shader;
         public Material(Shader shader) { this.shader = shader; }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => values.TryGetValue("_Color", out object c) ? (Color)c : Color.white; set => values["_Color"] = value; }
         public void SetTexture(string property, Texture texture) => values[property] = texture;
         public Texture GetTexture(string property) => values.TryGetValue(property, out object value) ? value as Texture : null;
         public void SetColor(string property, Color color) => values[property] = color;
@@ -106,13 +105,12 @@ namespace UnityEngine
         }
     }
 
-    public class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Renderer : Component
     {
         public bool enabled = true;
         public Material sharedMaterial;
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
         [NonSerialized] internal MaterialPropertyBlock properties;
@@ -163,7 +161,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, bool> bools = new();
         public void SetBool(string name, bool value) => bools[name] = value;
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool value) && value;
     }
 
     public class Light : Behaviour
@@ -264,7 +261,6 @@ namespace UnityEngine
         public bool loop, playOnAwake = true;
         public AudioRolloffMode rolloffMode;
         [NonSerialized] private double playedAt = double.NaN;
-        [NonSerialized] private double oneShotUntil;
 
         public bool isPlaying => enabled && clip && !double.IsNaN(playedAt)
             && (loop || AudioSettings.dspTime < playedAt + clip.length / Math.Max(.01f, Math.Abs(pitch)));
@@ -279,7 +275,6 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip shot, float volumeScale = 1)
         {
             if (!shot) return;
-            oneShotUntil = Math.Max(oneShotUntil, AudioSettings.dspTime + shot.length);
             Started.Add($"{shot.name} on {name}");
         }
 

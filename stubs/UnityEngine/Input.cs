@@ -115,7 +115,7 @@ namespace UnityEngine.InputSystem
         public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
         public bool enabled { get; private set; }
-        public event Action<CallbackContext> started, performed, canceled;
+        public event Action<CallbackContext> performed, canceled;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
@@ -156,7 +156,6 @@ namespace UnityEngine.InputSystem
             {
                 pressed = true;
                 var context = new CallbackContext { action = this, control = down };
-                started?.Invoke(context);
                 performed?.Invoke(context);
             }
             else if (pressed && !bound.OfType<Controls.ButtonControl>().Any(c => c.isPressed))

@@ -29,7 +29,6 @@ namespace Unity.Netcode
     public sealed class NetworkClient
     {
         public ulong ClientId;
-        public NetworkObject PlayerObject;
     }
 
     public sealed class FastBufferWriter : IDisposable
@@ -42,7 +41,6 @@ namespace Unity.Netcode
             stream.Write(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref copy, 1)));
         }
         public byte[] ToArray() => stream.ToArray();
-        public int Length => (int)stream.Length;
         public void Dispose() { }
     }
 
@@ -51,7 +49,6 @@ namespace Unity.Netcode
         private readonly byte[] data;
         private int position;
         public FastBufferReader(byte[] data) { this.data = data; }
-        public int Length => data.Length;
         public bool TryBeginRead(int bytes) => bytes >= 0 && position + bytes <= data.Length;
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
@@ -170,8 +167,6 @@ namespace Unity.Netcode
         [field: NonSerialized] public ulong NetworkObjectId { get; internal set; }
         [field: NonSerialized] public ulong OwnerClientId { get; internal set; }
         [field: NonSerialized] public bool IsSpawned { get; internal set; }
-        public bool IsOwner => NetworkManager.Singleton && OwnerClientId == NetworkManager.Singleton.LocalClientId;
-        public bool IsPlayerObject => isPlayerObject;
 
         internal NetworkBehaviour[] Behaviours => GetComponentsInChildren<NetworkBehaviour>(true);
 
@@ -210,8 +205,6 @@ namespace Unity.Netcode
             ulong id = NetworkObjectId;
             manager.Broadcast(NetworkManager.Kind.Ownership, w => { w.Write(id); w.Write(newOwnerClientId); });
         }
-
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
 
         /// <summary>With automatic parent sync, the server carries a reparenting to the clients.</summary>
         private void OnTransformParentChanged()
@@ -395,7 +388,6 @@ namespace Unity.Netcode
             network.IsSpawned = true;
             SpawnManager.SpawnedObjects[id] = network;
             foreach (NetworkBehaviour behaviour in network.Behaviours) _ = behaviour.Variables;
-            if (network.isPlayerObject && clients.TryGetValue(owner, out NetworkClient client)) client.PlayerObject = network;
         }
 
         internal void Unregister(NetworkObject network)

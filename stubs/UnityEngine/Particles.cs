@@ -28,15 +28,6 @@ namespace UnityEngine
             => new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
             => new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (time <= keys[i].time)
-                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -153,13 +144,13 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime => new() { m = modules };
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new() { m = modules };
         public TextureSheetAnimationModule textureSheetAnimation => new() { m = modules };
-        public bool isPlaying => playing;
 
-        /// <summary>Particles still within their lifetime.</summary>
+        /// <summary>Particles still within their lifetime; a system that never played simulates none.</summary>
         public int particleCount
         {
             get
             {
+                if (!playing) return 0;
                 particles.RemoveAll(p => Time.timeAsDouble >= p.Born + p.Lifetime);
                 return particles.Count;
             }
