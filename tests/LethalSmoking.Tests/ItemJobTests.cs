@@ -60,6 +60,15 @@ public class ItemJobTests
     }
 
     [Fact]
+    public void J4_HostClosesThePackOfAReaderWhoDied()
+    {
+        string output = Play("join; " + Client(Pack + "; " + Open) + "; state; client die; wait 0.5; state");
+        string[] states = States(output);
+        Assert.Contains("Cibarettes#3 held=True pocketed=False by=1 grab=GrabWalkieTalkie/ThrowWalkieTalkie/DropWalkieTalkie state=127", states[0]);
+        Assert.Matches("Cibarettes#3 held=False pocketed=False by=- grab=[^ ]+ state=(159|223)", states[1]);
+    }
+
+    [Fact]
     public void J5_ClientTakesByClickAndByDragWithItsReceipt()
     {
         string output = Play("join; " + Client(Pack + "; " + Open + "; " + TakeFirst + "; mouse 877 502; down; mouse 900 300; mouse 1095 60; up; wait 0.3; state"),

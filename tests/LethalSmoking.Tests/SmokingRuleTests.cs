@@ -114,6 +114,14 @@ public class SmokingRuleTests
         Assert.Equal(new[] { .15f, .2f, .25f, .3f, .25f, .2f, .15f, .1f, .05f, 0f }, relief.Select(r => System.MathF.Round(r * 100) / 100));
         Assert.Equal(0f, ExpeditionEffects.StaminaCap(Player));
         Assert.Equal(0f, Player.sprintMeter);
+        NetworkManager.Singleton.ConnectedClients[7] = new NetworkClient { ClientId = 7 };
+        var other = Object.Instantiate(Player.gameObject).GetComponent<NetworkObject>();
+        other.SpawnAsPlayerObject(7);
+        var leaver = other.GetComponent<GameNetcodeStuff.PlayerControllerB>();
+        ExpeditionEffects.Complete(leaver);
+        Assert.Equal(.7f, ExpeditionEffects.StaminaCap(leaver), 3);
+        NetworkManager.Singleton.DisconnectClient(7);
+        Assert.Equal(1f, ExpeditionEffects.StaminaCap(leaver));
         Play("orbit; wait 0.1");
         Assert.Equal(1f, ExpeditionEffects.StaminaCap(Player));
         penalty.Value = .05f;
