@@ -160,7 +160,7 @@ namespace GameNetcodeStuff
             if (CanAct && (uint)slot < ItemSlots.Length && slot != currentItemSlot) GameRpc.ToServer(this, GameRpc.Switch, (ulong)slot);
         }
 
-        private void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+        internal void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
         {
             if (currentlyHeldObjectServer && ItemSlots[currentItemSlot] == currentlyHeldObjectServer && slot != currentItemSlot)
             {

@@ -268,8 +268,7 @@ internal static class GameRpc
                 player.GrabObjectClientRpc(args[0] == 1, reference);
                 break;
             case Switch: ToClients(player, Switched, args); break;
-            case Switched: player.GetType().GetMethod("SwitchToItemSlot", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(player, new object[] { (int)args[0], null }); break;
+            case Switched: player.SwitchToItemSlot((int)args[0]); break;
             case Throw: if (Item(args[0]) is { } thrown && thrown.playerHeldBy == player) ToClients(player, Thrown, args); break;
             case Thrown:
                 if (Item(args[0]) is { } dropped) player.SetObjectAsNoLongerHeld(player.isInElevator, player.isInHangarShipRoom, player.transform.position + player.transform.forward * .6f, dropped);

@@ -97,15 +97,16 @@ public class ClientRuleTests
     {
         StartOfRound.Instance.inShipPhase = false;
         const string news = "ralreria.lethalsmoking.expedition.v2";
-        Named(news, Self, 1UL, 1, .95f, 5);
-        Assert.Equal((95, .95f), (Player.health, ExpeditionEffects.StaminaCap(Player)));
-        Named(news, Self, 1UL, 1, .95f, 5);
-        Named(news, Self, 1UL, 0, 1f, 5);
-        Assert.Equal((95, .95f), (Player.health, ExpeditionEffects.StaminaCap(Player)));
+        // Catching up on earlier cigarettes, as a joining client does, caps without hurting.
+        Named(news, Self, 1UL, 1, .95f, 0);
         Named(news, Host, 0UL, 3, .85f, 0);
+        Assert.Equal((100, .95f), (Player.health, ExpeditionEffects.StaminaCap(Player)));
         Assert.Equal(.85f, ExpeditionEffects.StaminaCap(StartOfRound.Instance.allPlayerScripts.First(p => p.actualClientId == 0)));
         Named(news, Self, 1UL, 2, .9f, 5);
-        Assert.Equal((90, .9f), (Player.health, ExpeditionEffects.StaminaCap(Player)));
+        Assert.Equal((95, .9f), (Player.health, ExpeditionEffects.StaminaCap(Player)));
+        Named(news, Self, 1UL, 2, .9f, 5);
+        Named(news, Self, 1UL, 1, .95f, 5);
+        Assert.Equal((95, .9f), (Player.health, ExpeditionEffects.StaminaCap(Player)));
         Assert.True(Player.sprintMeter <= .9f);
         StartOfRound.Instance.inShipPhase = true;
         Player.health = 100;

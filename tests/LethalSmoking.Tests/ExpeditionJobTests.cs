@@ -46,6 +46,14 @@ public class ExpeditionJobTests
     }
 
     [Fact]
+    public void J13_LeavingTheMoonClearsTheSmoke()
+    {
+        string[] states = States(Play("land; wait 0.2; " + Cigarette + "; press j; release j; wait 2.3; state; orbit; wait 0.5; state"));
+        Assert.Contains("fog volumes: Ambient cigarette fog at (0.0, 1.0, 0.0)", states[0]);
+        Assert.Contains("fog volumes: -", states[1]);
+    }
+
+    [Fact]
     public void J13_PreviewFogAtTheGivenPercentForThirtySeconds()
     {
         string output = Play("wait 2; state; wait 35; state", "-ls-ambient-percent 50");

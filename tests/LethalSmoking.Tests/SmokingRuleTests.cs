@@ -81,6 +81,9 @@ public class SmokingRuleTests
         Assert.Equal(SmokingProtocol.Dispatch.Refused, SmokingProtocol.Send(Player, Player.ItemSlots[0].NetworkObjectId, SmokingProtocol.Action.Start, 0));
         Play("slot 1; wait 0.2");
         Assert.Equal(SmokingProtocol.Dispatch.Refused, SmokingProtocol.Send(Player, pocketed.NetworkObjectId, SmokingProtocol.Action.Stop, 0));
+        pocketed.NetworkObject.ChangeOwnership(7);
+        Assert.Equal(SmokingProtocol.Dispatch.Refused, SmokingProtocol.Send(Player, pocketed.NetworkObjectId, SmokingProtocol.Action.Start, 0));
+        pocketed.NetworkObject.ChangeOwnership(0);
         Assert.Equal(SmokingProtocol.Dispatch.Accepted, SmokingProtocol.Send(Player, pocketed.NetworkObjectId, SmokingProtocol.Action.Start, 0));
         Assert.Equal(SmokingProtocol.Dispatch.Refused, SmokingProtocol.Send(Player, pocketed.NetworkObjectId, SmokingProtocol.Action.Start, 0));
     }
