@@ -258,10 +258,11 @@ namespace GameNetcodeStuff
             isPlayerDead = true; isPlayerControlled = false; health = 0;
         }
 
-        /// <summary>Sprinting drains the meter faster the heavier the load.</summary>
+        /// <summary>Sprinting (the Sprint key held) drains the meter faster the heavier the load.</summary>
         private void Update()
         {
             if (!IsOwner || isPlayerDead) return;
+            isSprinting = inputAsset?.FindAction("Sprint").pressed == true && sprintMeter > 0;
             if (isSprinting) sprintMeter = Mathf.Clamp(sprintMeter - Time.deltaTime / sprintTime * carryWeight, 0f, 1f);
         }
 

@@ -188,7 +188,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void Enable() { foreach (InputAction action in actionList) action.Enable(); }
-        public void Disable() { foreach (InputAction action in actionList) action.Disable(); }
     }
 
     public sealed class InputActionAsset : ScriptableObject

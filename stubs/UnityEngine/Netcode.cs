@@ -513,15 +513,13 @@ namespace Unity.Netcode
                     CustomMessagingManager.Receive(sender, name, reader.ReadBytes(reader.ReadInt32()));
                     break;
                 case Kind.Bye when IsServer:
-                    Disconnect(sender);
+                    DisconnectClient(sender);
                     break;
             }
         }
 
         /// <summary>The server drops a client: its player object goes, and so does what it owned unless kept.</summary>
-        public void DisconnectClient(ulong clientId) => Disconnect(clientId);
-
-        private void Disconnect(ulong clientId)
+        public void DisconnectClient(ulong clientId)
         {
             if (!clients.Remove(clientId)) return;
             foreach (NetworkObject owned in SpawnManager.SpawnedObjects.Values.Where(o => o.OwnerClientId == clientId).ToArray())

@@ -161,8 +161,6 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         internal static readonly HDRenderPipeline Current = new();
         private readonly List<LocalVolumetricFog> m_VisibleLocalVolumetricFogVolumes = new();
-        /// <summary>The fog volumes seen on the last frame, for the launcher's state.</summary>
-        internal IReadOnlyList<LocalVolumetricFog> Visible => m_VisibleLocalVolumetricFogVolumes;
         /// <summary>The scene fog the gameplay camera was drawn with on the last frame, and after it.</summary>
         internal string LastFrame { get; private set; } = "-";
 
