@@ -76,7 +76,7 @@ internal sealed class MouthCigarette : MonoBehaviour
         paper.localScale = visibleScale;
         if (state.Phase == SmokingPhase.Finishing)
         {
-            effects?.Draw(transform, EmberSocket.position, mouth, anchor.forward, state, remaining, now);
+            effects?.Draw(transform, EmberSocket.position, new Pose(mouth.position, anchor.rotation), anchor.forward, state, remaining, now);
             if (!spitOrigin.HasValue)
             {
                 spitOrigin = mouth;

@@ -132,7 +132,7 @@ internal sealed class SmokeRibbon : MonoBehaviour
         if (!display.enabled) return;
         // Vertices are local to this transform. Bounds start at the head point and grow with each
         // vertex.
-        var origin = transform.position; var bounds = new Bounds(points[0] - origin, Vector3.one * 0.02f);
+        var bounds = new Bounds(transform.InverseTransformPoint(points[0]), Vector3.one * 0.02f);
         // Full quality draws three strands, plus the fourth only while hot breath is present.
         int strands = strandCount == Strands && !branch ? 3 : strandCount; int write = 0;
         for (int point = 0; point < output; point++)
@@ -160,14 +160,14 @@ internal sealed class SmokeRibbon : MonoBehaviour
                 float vertical = Mathf.Cos(wave + age * 4.6f);
                 float dissolve = Mathf.PerlinNoise(dissipation * 0.92f + strand * 3.71f, age * 1.96f + 2);
                 float half = width * (1 - .15f * strand) * (.82f + .18f * vertical) * (.7f + .6f * dissolve);
-                Vector3 offset = center - origin + lift * width * (
-                    (binormal * (across * (1.04f + strand * 0.36f)) + normal * (vertical * 0.65f)));
+                Vector3 offset = transform.InverseTransformPoint(center + lift * width * (
+                    (binormal * (across * (1.04f + strand * 0.36f)) + normal * (vertical * 0.65f))));
                 int vertex = point * VerticesPerPoint + strand * 2;
                 // The fourth strand appears only where heat exceeds 0.72.
                 float strandLife = strand < 3 ? 1f : Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.72f, 1, heat[point]));
                 float loss = breath ? 1f : Mathf.Lerp(1f, .36f, heat[point]);
-                float alpha = life * strandLife * loss * (1f - .18f * strand) * Mathf.SmoothStep(.32f, 1f, dissolve * 1.4f);
-                WriteStrip(vertex, offset, (binormal + normal * ((breath ? .38f : lift * .46f) * vertical)) * half,
+                float alpha = life * strandLife * loss * (1f - .18f * strand) * Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.32f, 1f, dissolve * 1.4f));
+                WriteStrip(vertex, offset, transform.InverseTransformVector((binormal + normal * ((breath ? .38f : lift * .46f) * vertical)) * half),
                     dissipation * (.12f + .036f * strand) - age * (.52f + .13f * strand) + strand * .33f + dissolve * .24f,
                     alpha);
                 bounds.Encapsulate(vertices[vertex]); bounds.Encapsulate(vertices[vertex + 1]);

@@ -49,6 +49,21 @@ public class SmokingRuleTests
     }
 
     [Fact]
+    public void SmokeTrailRisesInTheWorldUnderARotatedScaledParent()
+    {
+        var parent = new GameObject("Tilted mount").transform;
+        parent.SetPositionAndRotation(new Vector3(1, 2, 3), Quaternion.Euler(0, 0, 90));
+        parent.localScale = Vector3.one * 2;
+        SmokeRibbon ribbon = SmokeRibbon.Create(parent);
+        for (int frame = 0; frame < 60; frame++) ribbon.Track(parent.position, new Vector3(1, 2, 1), 0, 1, 1 / 60f);
+        Mesh mesh = Get<Mesh>(ribbon, "mesh");
+        Vector3[] drawn = mesh.triangles.Select(index => ribbon.transform.TransformPoint(mesh.vertices[index]) - parent.position).ToArray();
+        Assert.True(drawn.Max(offset => offset.y) > .2f);
+        Assert.True(drawn.Max(offset => Mathf.Abs(offset.x)) < .1f);
+        Object.Destroy(parent.gameObject);
+    }
+
+    [Fact]
     public void InhaleTakesOnlyNewerSequencesAndRealPhaseChanges()
     {
         SmokingSession session = Light();
