@@ -23,9 +23,9 @@ namespace LethalSmoking.Items
 
             Vector3 indexAxis = indexTip.position - indexJoint.position;
             Vector3 middleAxis = middleTip.position - middleJoint.position;
-            Vector3 indexPint = indexJoint.position + indexAxis * PinchFraction;
-            Vector3 middlePint = middleJoint.position + middleAxis * PinchFraction;
-            Vector3 cigaretteAxis = (indexPint - middlePint).normalized;
+            Vector3 indexPinch = indexJoint.position + indexAxis * PinchFraction;
+            Vector3 middlePinch = middleJoint.position + middleAxis * PinchFraction;
+            Vector3 cigaretteAxis = (indexPinch - middlePinch).normalized;
             Vector3 fingerAxis = (indexAxis.normalized + middleAxis.normalized).normalized;
             Vector3 normal = Vector3.Cross(cigaretteAxis, fingerAxis);
             if (normal.sqrMagnitude < .04f) return;
@@ -35,7 +35,7 @@ namespace LethalSmoking.Items
             if (Vector3.Dot(normal, holder.forward) < 0f) normal = -normal;
             Vector3 burnAxis = Vector3.Cross(cigaretteAxis, normal);
             cigarette.SetPositionAndRotation(
-                (indexPint + middlePint) * .5f + normal * GripToCenter,
+                (indexPinch + middlePinch) * .5f + normal * GripToCenter,
                 Quaternion.LookRotation(burnAxis, normal));
         }
 

@@ -412,9 +412,9 @@ namespace LethalSmoking.Items {
         private PackProtocol.Result Extract(PlayerControllerB player, int playerSlot, int bit) {
             if (!CigaretteItem || !player.serverItemHolder || (player.IsOwner && !player.localItemHolder))
                 return PackProtocol.Result.Unavailable;
-            GameObject restoringObject = UnityEngine.Object.Instantiate(CigaretteItem.spawnPrefab,
+            GameObject cigaretteObject = UnityEngine.Object.Instantiate(CigaretteItem.spawnPrefab,
                 player.transform.position, Quaternion.identity);
-            CigaretteProp cigarette = restoringObject.GetComponent<CigaretteProp>();
+            CigaretteProp cigarette = cigaretteObject.GetComponent<CigaretteProp>();
             bool placed = false;
             try {
                 placed = cigarette.SpawnInSlot(player, playerSlot);
@@ -440,7 +440,7 @@ namespace LethalSmoking.Items {
                 return PackProtocol.Result.Pending;
             }
             if (cigarette.IsSpawned) cigarette.NetworkObject.Despawn(true);
-            else UnityEngine.Object.Destroy(restoringObject);
+            else UnityEngine.Object.Destroy(cigaretteObject);
             return PackProtocol.Result.Unavailable;
         }
 

@@ -60,14 +60,14 @@ namespace LethalSmoking.Smoking
                 !AmbientSmokeManager.HasFogNear(camera.transform.position)) return;
 
             var atmosphere = __instance.frameSettings.IsEnabled(FrameSettingsField.AtmosphericScattering);
-            var localVolume = __instance.frameSettings.IsEnabled(FrameSettingsField.Volumetrics);
-            AmbientSmokeManager.TraceCamera(camera, atmosphere, localVolume);
+            var volumetrics = __instance.frameSettings.IsEnabled(FrameSettingsField.Volumetrics);
+            AmbientSmokeManager.TraceCamera(camera, atmosphere, volumetrics);
 
             var fog = __instance.volumeStack?.GetComponent<Fog>();
             AmbientSmokeManager.TraceFog(camera, fog);
             // Volumetric fog only draws when both frame settings are on. Fog that is already
             // enabled and volumetric needs no override.
-            if (!atmosphere || !localVolume || fog == null ||
+            if (!atmosphere || !volumetrics || fog == null ||
                 (fog.enabled.value && fog.enableVolumetricFog.value)) return;
             overrides[camera] = new FogState
             {

@@ -358,10 +358,10 @@ namespace LethalSmoking.Smoking
             // spawned, owned, held, unpocketed and unused cigarette.
             if (!SmokingProtocol.CanUse(player) || !player.IsOwner || SmokingProtocol.For(player) ||
                 !Items.PackProp.IsSlot(player, player.currentItemSlot)) return false;
-            Items.CigaretteProp pack = player.currentlyHeldObjectServer as Items.CigaretteProp;
-            return pack && player.ItemSlots[player.currentItemSlot] == pack &&
-                pack.IsSpawned && pack.IsOwner && pack.playerHeldBy == player &&
-                pack.isHeld && !pack.isPocketed && !pack.itemUsedUp;
+            Items.CigaretteProp cigarette = player.currentlyHeldObjectServer as Items.CigaretteProp;
+            return cigarette && player.ItemSlots[player.currentItemSlot] == cigarette &&
+                cigarette.IsSpawned && cigarette.IsOwner && cigarette.playerHeldBy == player &&
+                cigarette.isHeld && !cigarette.isPocketed && !cigarette.itemUsedUp;
         }
 
         private static string SmokeTip(InputAction input, bool controller)

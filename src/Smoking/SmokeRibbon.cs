@@ -82,12 +82,12 @@ internal sealed class SmokeRibbon : MonoBehaviour
         // dt 0.016 and quality 1 (rate 26) this gives 0.416, so credit carries the fraction and a
         // sample lands about every 2.4 frames.
         float target = Mathf.Min(8, Mathf.Max(dt * rate, gap / 0.064f));
-        float distance = credit + target;
-        int generated = Mathf.FloorToInt(distance);
+        float total = credit + target;
+        int generated = Mathf.FloorToInt(total);
         // Samples are spread along this call's path from previous to tip, with backdated
         // timestamps so their ages stay evenly spaced.
         for (int i = 1; i <= generated; i++) { float share = (i - credit) / target; Remember(Vector3.Lerp(previous, tip, share), Vector3.Lerp(previousVelocity, velocity, share), time - dt * (1 - share), warmth); }
-        credit = distance - generated; previous = tip; previousVelocity = velocity;
+        credit = total - generated; previous = tip; previousVelocity = velocity;
         Render(true, tip, warmth);
     }
 
@@ -152,13 +152,13 @@ internal sealed class SmokeRibbon : MonoBehaviour
             if (fading) life *= Mathf.SmoothStep(0, 1, point / 3f);
             float width = breath ? (0.008f + 0.052f * age) * (1 + 0.93f * heat[point]) : Mathf.Lerp(0.0032f, 0.022f, Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.16f, 1.05f, age)));
             float lift = breath ? Mathf.SmoothStep(0, 1, age * 3) : 0.38f * Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.25f, 1.2f, age));
-            float dissipation = time - age;
+            float birth = time - age;
             for (int strand = 0; strand < strands; strand++)
             {
-                float wave = strand * 2.16f + dissipation * (0.42f + strand * 0.12f) + age * (2.7f + 0.9f * strand);
+                float wave = strand * 2.16f + birth * (0.42f + strand * 0.12f) + age * (2.7f + 0.9f * strand);
                 float across = Mathf.Sin(wave) * 0.67f + Mathf.Sin(wave * 1.73f + 2) * 0.33f;
                 float vertical = Mathf.Cos(wave + age * 4.6f);
-                float dissolve = Mathf.PerlinNoise(dissipation * 0.92f + strand * 3.71f, age * 1.96f + 2);
+                float dissolve = Mathf.PerlinNoise(birth * 0.92f + strand * 3.71f, age * 1.96f + 2);
                 float half = width * (1 - .15f * strand) * (.82f + .18f * vertical) * (.7f + .6f * dissolve);
                 Vector3 offset = transform.InverseTransformPoint(center + lift * width * (
                     (binormal * (across * (1.04f + strand * 0.36f)) + normal * (vertical * 0.65f))));
@@ -168,7 +168,7 @@ internal sealed class SmokeRibbon : MonoBehaviour
                 float loss = breath ? 1f : Mathf.Lerp(1f, .36f, heat[point]);
                 float alpha = life * strandLife * loss * (1f - .18f * strand) * Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.32f, 1f, dissolve * 1.4f));
                 WriteStrip(vertex, offset, transform.InverseTransformVector((binormal + normal * ((breath ? .38f : lift * .46f) * vertical)) * half),
-                    dissipation * (.12f + .036f * strand) - age * (.52f + .13f * strand) + strand * .33f + dissolve * .24f,
+                    birth * (.12f + .036f * strand) - age * (.52f + .13f * strand) + strand * .33f + dissolve * .24f,
                     alpha);
                 bounds.Encapsulate(vertices[vertex]); bounds.Encapsulate(vertices[vertex + 1]);
                 // The final point has no successor, so it adds no quads.
@@ -190,22 +190,22 @@ internal sealed class SmokeRibbon : MonoBehaviour
     private static Vector3 EmberTravel(float birth, float age)
     {
         // Sideways drift ramps from 0 at age 0.18 s to 0.024 units at 1.45 s.
-        float fresh = 0.024f * Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.18f, 1.45f, age));
+        float drift = 0.024f * Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.18f, 1.45f, age));
         float sideways = Mathf.PerlinNoise(birth * 0.49f + 2.3f, age * 0.81f + 3.8f) - 0.5f;
         float depth = Mathf.PerlinNoise(birth * 0.43f + 8.1f, age * 0.73f + 6.2f) - 0.5f;
         // The rise speeds up with age. At 1 s it reaches 0.30 units.
-        float crown = age * (0.22f + 0.08f * age);
-        return new Vector3(fresh * sideways, crown, fresh * depth);
+        float rise = age * (0.22f + 0.08f * age);
+        return new Vector3(drift * sideways, rise, drift * depth);
     }
 
     private static Vector3 ExhaleTravel(Sample sample, float age)
     {
         float breeze = Mathf.Sin(sample.Time * 6.1f + age * 3.8f) + 0.34f * Mathf.Sin(sample.Time * 9.3f - age * 4.6f);
         float turbulence = Mathf.Cos(sample.Time * 8.2f + age * 4.7f) + 0.27f * Mathf.Cos(sample.Time * 4.7f - age * 5.2f);
-        float fresh = age * (0.11f + 0.10f * sample.Heat);
+        float drift = age * (0.11f + 0.10f * sample.Heat);
         // Jet travel saturates: after 1 s the smoke has covered about 0.70 of the launch velocity.
         Vector3 jet = sample.Velocity * (age / (1 + 0.42f * age));
-        return jet + new Vector3(breeze * fresh, 0.083f * age + (0.12f + 0.025f * turbulence) * age * age, turbulence * fresh);
+        return jet + new Vector3(breeze * drift, 0.083f * age + (0.12f + 0.025f * turbulence) * age * age, turbulence * drift);
     }
 
     private void WriteStrip(int vertex, Vector3 center, Vector3 radius, float phase, float alpha)

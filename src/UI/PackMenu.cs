@@ -79,16 +79,16 @@ internal sealed class PackMenu : MonoBehaviour
         var inventory = hud.GetComponentInChildren<BeltBagInventoryUI>(true);
         var hudSlot = inventory && inventory.inventorySlots != null && inventory.inventorySlots.Length > 0
             ? inventory.inventorySlots[0].transform as RectTransform : null;
-        var eligibleSlotWidth = hudSlot
+        var slotWidth = hudSlot
             ? Mathf.Clamp(hudSlot.rect.width, 56f, 82f) : 68f;
         // With the fallback width 68, a slot is 59.2 × 39.4 and the step is 103.5. The tip is 40.2
         // × 27.2, the base is 81.4 high and the panel is 98.9 high.
-        var cigarette0 = new Vector2(eligibleSlotWidth * 0.87f, eligibleSlotWidth * 0.58f);
-        var spacing = cigarette0.x * 0.75f;
-        var step = cigarette0.x + spacing;
-        var tip = new Vector2(cigarette0.x * 0.68f, cigarette0.x * 0.46f);
+        var slotSize = new Vector2(slotWidth * 0.87f, slotWidth * 0.58f);
+        var spacing = slotSize.x * 0.75f;
+        var step = slotSize.x + spacing;
+        var tip = new Vector2(slotSize.x * 0.68f, slotSize.x * 0.46f);
         var frontPadding = tip.y * 0.23f;
-        var baseHeight = cigarette0.y + 42f;
+        var baseHeight = slotSize.y + 42f;
         var panelHeight = baseHeight + Mathf.Max(0f, tip.y + frontPadding + 5f - 21f);
         panel.anchorMin = panel.anchorMax = new Vector2(0.5f, 0.465f);
         // The pivot sits in the middle of the base strip. The extra height above it holds the
@@ -111,7 +111,7 @@ internal sealed class PackMenu : MonoBehaviour
             // Offsetting by index - 2 centres the row on slot 2, which is the middle only when
             // Capacity is 5.
             slot.anchoredPosition = new Vector2((index - 2) * step, 0f);
-            slot.sizeDelta = cigarette0;
+            slot.sizeDelta = slotSize;
             frames[index] = AddImage(slot, Border);
             var slotFill = MakeRect(slot, "Slot fill");
             Stretch(slotFill, 1f);
@@ -143,7 +143,7 @@ internal sealed class PackMenu : MonoBehaviour
         // The dragged icon hangs on the canvas, not on the panel, so it is not tilted. Its scale
         // therefore follows fittedScale by hand.
         var dragRect = MakeRect(panelCanvas.transform, "Dragged cigarette");
-        dragRect.sizeDelta = cigarette0;
+        dragRect.sizeDelta = slotSize;
         dragRect.localScale = Vector3.one * fittedScale;
         dragIcon = AddImage(dragRect, Color.white, cigarette);
         dragIcon.enabled = false;
@@ -271,9 +271,9 @@ internal sealed class PackMenu : MonoBehaviour
 
         // The pivot sits at half the base height, so -2 × rect.yMin is the base height. For
         // example, a yMin of -40.7 gives 81.4.
-        var frontPadding = -2f * panel.rect.yMin;
+        var baseHeight = -2f * panel.rect.yMin;
         var widthScale = Mathf.Min(1f, canvasSize.x * 0.88f / panel.sizeDelta.x);
-        var heightScale = Mathf.Min(widthScale, canvasSize.y * 0.17f / frontPadding);
+        var heightScale = Mathf.Min(widthScale, canvasSize.y * 0.17f / baseHeight);
         fittedScale = heightScale * MenuScale;
         panel.localScale = Vector3.one * (fittedScale * showScale);
         if (dragIcon) dragIcon.rectTransform.localScale = Vector3.one * fittedScale;
@@ -290,7 +290,7 @@ internal sealed class PackMenu : MonoBehaviour
         }
         // The panel's bottom edge lies half the scaled base below the pivot. Using 0.53 instead of
         // 0.5, plus the gap, keeps it just above the highest active hotbar frame.
-        var clearance = topmostSlot + frontPadding * fittedScale * 0.53f + gap;
+        var clearance = topmostSlot + baseHeight * fittedScale * 0.53f + gap;
         panel.anchoredPosition = Vector2.up * Mathf.Max(0f, clearance - bottom);
         // Moving or scaling the panel changes its hit areas, so the next Update must retest hover
         // even if the mouse has not moved.
