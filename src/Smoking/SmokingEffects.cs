@@ -59,7 +59,7 @@ internal sealed class SmokingEffects {
         // One-shots share this source. Loops and exhales use their own sources so they do not cut
         // each other off.
         audio = SmokingAudio.Source(particles, firstPerson);
-        // Drawing Voicings are driven continuously from the smoking state, independently of exhale sequences.
+        // The draw sounds follow the smoking state continuously, apart from the exhale sequence.
         inhale = SmokingAudio.Source(particles, firstPerson);
         inhale.clip = SmokingAudio.Get("draw");
         inhale.loop = true;
@@ -81,7 +81,7 @@ internal sealed class SmokingEffects {
             exhale = state.ExhaleSequence;
             // The lighting sound only plays when the cigarette started less than .5 s ago.
             if (now - state.StartedAt < .5) Play(SmokingAudio.Get("ignition"), .31f);
-            // Avoid an immediate ember crackle immediately after ignition or when joining mid-burn.
+            // No ember crackle plays right after ignition or when joining mid-burn.
             nextEmberSound = now + SmokingAudio.Vary(1.8f, 4.2f);
             observed = true;
         }
@@ -110,7 +110,7 @@ internal sealed class SmokingEffects {
         // future waits until its time arrives.
         if (state.ExhaleSequence > exhale && now >= state.ExhaledAt) {
             exhale = state.ExhaleSequence;
-            // Network history can arrive after its hoarded smoke should already be gone.
+            // Network history can arrive after its smoke should already be gone.
             if (now - state.ExhaledAt <= 1.3 && state.ExhaleAmount > 0) {
                 Exhale(state.ExhaleAmount, detail, emit, !burning);
             }
@@ -155,9 +155,8 @@ internal sealed class SmokingEffects {
         SegmentPose(charred, localTip - Vector3.up * charLength, 0.00389f, charLength);
         // The ember band lengthens from .0009 to .0014 while drawing, limited by what remains.
         SegmentPose(ember, localTip - Vector3.up * Mathf.Min(.0007f, charLength), 0.00393f, Mathf.Min(remaining * .061f, hot ? .0014f : .0009f));
-        float changeSpeed = Time.deltaTime;
         // Full heat is reached in about .26 s, and the ember cools in about .31 s.
-        heat = Mathf.MoveTowards(heat, hot ? 1f : 0, changeSpeed * (hot ? 3.8f : 3.2f));
+        heat = Mathf.MoveTowards(heat, hot ? 1f : 0, Time.deltaTime * (hot ? 3.8f : 3.2f));
         // This swings between .84 and 1.0 at 13 rad/s, about 2 Hz.
         float pulse = .92f + .08f * Mathf.Sin((float)now * 13);
         // The hot colour goes above 1, so its brightness exceeds the normal range.
@@ -167,10 +166,10 @@ internal sealed class SmokingEffects {
         light.enabled = emit && distance < 8f * 8f && settings.EnableEmberLight.Value && heat > 1e-3f;
         light.intensity = 8f * heat * pulse;
         emberSuppression = Mathf.MoveTowards(
-            emberSuppression, hot ? 1f : 0, changeSpeed * (hot ? 3.2f : 2.4f));
+            emberSuppression, hot ? 1f : 0, Time.deltaTime * (hot ? 3.2f : 2.4f));
         if (emit) {
-            trail.Track(tip, observer, emberSuppression, detail, changeSpeed);
-            EmitEmberHaze(tip, detail, changeSpeed);
+            trail.Track(tip, observer, emberSuppression, detail, Time.deltaTime);
+            EmitEmberHaze(tip, detail, Time.deltaTime);
         } else {
             trail.Fade();
             hazeCredit = 0;
@@ -262,7 +261,6 @@ internal sealed class SmokingEffects {
     }
 
     private void EmitExhale(Vector3 mouth, Vector3 forward, float elapsed) {
-        float strength = exhaleStrength;
         // This guard keeps the division finite when the exhale time is already used up.
         float timeLeft = Mathf.Max(1e-4f, exhaleTimeLeft);
         // Pending puffs are spread evenly over the time that is left. When the time runs out,
@@ -274,12 +272,12 @@ internal sealed class SmokingEffects {
         pendingPuffs -= count;
         exhalePuffCredit -= count;
         Vector3 origin = ExhaleOrigin(mouth, forward);
-        float jitter = Mathf.Lerp(.06f, .35f, strength) * (1f + .35f * exhaleBoost);
-        float lift = Mathf.Lerp(1.05f, 2.7f, strength) * (1f + .1f * exhaleBoost);
-        float spread = Mathf.Lerp(1, 2.65f, strength) * (1f + .14f * exhaleBoost);
+        float jitter = Mathf.Lerp(.06f, .35f, exhaleStrength) * (1f + .35f * exhaleBoost);
+        float lift = Mathf.Lerp(1.05f, 2.7f, exhaleStrength) * (1f + .1f * exhaleBoost);
+        float spread = Mathf.Lerp(1, 2.65f, exhaleStrength) * (1f + .14f * exhaleBoost);
         for (int i = 0; i < count; i++) {
             Vector3 velocity = forward * UnityEngine.Random.Range(.4f, .8f) *
-                               Mathf.Lerp(.72f, 1.82f, strength) +
+                               Mathf.Lerp(.72f, 1.82f, exhaleStrength) +
                                Vector3.up * UnityEngine.Random.Range(.06f, .2f) +
                                UnityEngine.Random.insideUnitSphere * jitter;
             Emit(smoke, origin + UnityEngine.Random.insideUnitSphere * .02f, velocity,
