@@ -7,7 +7,6 @@ using LethalSmoking.Smoking;
 using System;
 using System.Collections;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

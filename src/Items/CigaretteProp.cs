@@ -1,15 +1,11 @@
 using System;
 using System.Collections;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
-using LethalSmoking.Configuration;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.InputSystem;
-using TMPro;
-using Object = UnityEngine.Object;
 
 namespace LethalSmoking.Items
 {

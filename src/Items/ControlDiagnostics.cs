@@ -69,7 +69,7 @@ internal static class ControlDiagnostics
                 && network.TryGetComponent(out GrabbableObject grabbed) && IsModItem(grabbed)) return grabbed;
         }
         if (IsModItem(player.currentlyHeldObjectServer)) return player.currentlyHeldObjectServer;
-        return Grabbing?.GetValue(player) as GrabbableObject is GrabbableObject target && IsModItem(target) ? target : null;
+        return Grabbing?.GetValue(player) is GrabbableObject target && IsModItem(target) ? target : null;
     }
     private static void BeforeOperation(PlayerControllerB __instance, System.Reflection.MethodBase __originalMethod,
         object[] __args, out (GrabbableObject Item, string Player) __state)

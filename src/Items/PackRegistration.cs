@@ -1,4 +1,3 @@
-using GameNetcodeStuff;
 using LethalLib.Modules;
 using LethalSmoking.Assets;
 using Unity.Netcode;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using BepInEx.Logging;
 using GameNetcodeStuff;
 using LethalSmoking.Configuration;
@@ -10,7 +9,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.Rendering.HighDefinition;
-using Object = UnityEngine.Object;
 using HDFog = UnityEngine.Rendering.HighDefinition.Fog;
 using HDVolumetricFog = UnityEngine.Rendering.HighDefinition.LocalVolumetricFog;
 using HDVolumetricFogBlendingMode = UnityEngine.Rendering.HighDefinition.LocalVolumetricFogBlendingMode;

@@ -1,6 +1,5 @@
 using GameNetcodeStuff;
 using LethalSmoking.Configuration;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace LethalSmoking.Smoking;

@@ -5,7 +5,6 @@ using HarmonyLib;
 using LethalCompanyInputUtils.Api;
 using LethalCompanyInputUtils.Utils;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -222,7 +221,7 @@ namespace LethalSmoking.Smoking
                 // bindings changed between two snapshots.
                 string overrides = stock?.SaveBindingOverridesAsJson();
                 log.LogInfo(
-                    $"[InputLifecycle] {method.Name} {phase} stock={(stock)?.GetInstanceID()} " +
+                    $"[InputLifecycle] {method.Name} {phase} stock={stock?.GetInstanceID()} " +
                     $"overrides={overrides?.Length}/{overrides?.GetHashCode()} maps=[{maps}] actions=[{actions}] " +
                     $"menuOpen={(menu ? menu.isMenuOpen.ToString() : "-")} cursor={Cursor.lockState} " +
                     $"keyboard={Keyboard.current?.enabled} " +
@@ -344,11 +343,11 @@ namespace LethalSmoking.Smoking
                 tipDirty = false;
                 usedController = controller;
             }
-            if (this.tipLine != line) ClearTip();
+            if (tipLine != line) ClearTip();
             // A line already holding other text is left alone. The tip is written only into an
             // empty line or one that still shows this tip.
-            if (!string.IsNullOrEmpty(line.text) && (this.tipLine != line || line.text != tip)) return;
-            this.tipLine = line;
+            if (!string.IsNullOrEmpty(line.text) && (tipLine != line || line.text != tip)) return;
+            tipLine = line;
             if (line.text != tip) line.text = tip;
         }
 

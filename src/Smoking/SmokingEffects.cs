@@ -1,8 +1,4 @@
-using System;
-using System.Linq;
-using GameNetcodeStuff;
 using LethalSmoking.Configuration;
-using LethalSmoking.Smoking;
 using UnityEngine;
 namespace LethalSmoking.Smoking;
 

@@ -47,7 +47,7 @@ internal static class SmokingResources
         for (int side = 0; side < Sides; side++)
         {
             float angle = side * Mathf.Deg2Rad * 360f / Sides;
-            var ring = new Vector3(Mathf.Sin(angle), 0, Mathf.Sin(angle + Mathf.Deg2Rad * 90f));
+            var ring = new Vector3(Mathf.Sin(angle), 0, Mathf.Cos(angle));
             vertices[side] = ring;
             vertices[side + Sides] = ring + Vector3.up;
             int next = (side + 1) % Sides, write = side * 6;

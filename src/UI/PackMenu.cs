@@ -1,8 +1,6 @@
 using GameNetcodeStuff;
 using LethalSmoking.Items;
 using System.Collections;
-using TMPro;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
