@@ -16,7 +16,7 @@ internal static class CigaretteRegistration
         Item item = ScriptableObject.CreateInstance<Item>();
         item.name = "landenia.lethalsmoking.cigarette";
         item.itemName = "Cibarka";
-        item.itemId = 5001_986;
+        item.itemId = 5001986;
         item.itemIcon = assets.CigaretteIcon;
         item.itemSpawnsOnGround = true;
         item.canBeGrabbedBeforeGameStart = true;

@@ -9,7 +9,7 @@ namespace LethalSmoking.Items {
     internal sealed class PackProp : PhysicsProp {
         internal const int Capacity = 5;
         private const int FullMask = (1 << Capacity) - 1;
-        private const int OpenBit = 1 << 5;
+        private const int OpenBit = 1 << Capacity;
         /// <summary>
         /// The low byte is zero, so the tag never overlaps the five mask bits.
         /// </summary>

@@ -268,7 +268,7 @@ namespace LethalSmoking.Smoking
             int areaIndex = 0;
             foreach (AmbientSmokeField.Area area in field.Areas)
             {
-                if (area.Active && area.Density >= .001f)
+                if (area.Active && area.Density >= AmbientSmokeField.MinimumDensity)
                 {
                     // The square root makes reach grow fast at low spread. For example, a
                     // sheltered area at spread 0.25 gets 1.15 + 0.5*3.05 = 2.675.
@@ -284,7 +284,7 @@ namespace LethalSmoking.Smoking
                 for (int i = 0; i < field.Areas.Length && count < VolumeLimit; i++)
                 {
                     AmbientSmokeField.Area area = field.Areas[i];
-                    if (!area.Active || area.Density < .001f || area.Spread < .28f) continue;
+                    if (!area.Active || area.Density < AmbientSmokeField.MinimumDensity || area.Spread < .28f) continue;
                     Vector3 center = area.Origin + Directions[d] * 3.4f;
                     // A lobe is skipped when geometry lies between the area and the lobe center,
                     // so smoke does not appear beyond a wall.

@@ -133,14 +133,14 @@ internal static class ExpeditionEffects
             ulong client = clients[index];
             // Client 0 is the host. Only the owner receives the damage; everyone else gets 0, so
             // only the cap is updated.
-            if (client != 0) Send(client, id, record, client == record.Owner ? damage : 0);
+            if (client != NetworkManager.ServerClientId) Send(client, id, record, client == record.Owner ? damage : 0);
         }
     }
 
     private static void SyncClient(ulong client)
     {
         // Catch-up messages carry 0 damage, so a joining client is never hurt by past cigarettes.
-        if (client == 0 || !OnExpedition) return;
+        if (client == NetworkManager.ServerClientId || !OnExpedition) return;
         foreach (KeyValuePair<ulong, Record> item in Records) Send(client, item.Key, item.Value, 0);
     }
 
@@ -155,7 +155,7 @@ internal static class ExpeditionEffects
     private static void Receive(ulong sender, FastBufferReader reader)
     {
         // Only clients accept this, only from the server, and only with a full payload.
-        if (!network || network.IsServer || sender != 0 || !OnExpedition || !reader.TryBeginRead(WireSize)) return;
+        if (!network || network.IsServer || sender != NetworkManager.ServerClientId || !OnExpedition || !reader.TryBeginRead(WireSize)) return;
         reader.ReadValueSafe(out ulong id); reader.ReadValueSafe(out ulong owner);
         reader.ReadValueSafe(out int completed); reader.ReadValueSafe(out float cap); reader.ReadValueSafe(out int damage);
         Record record = Get(id, owner, true);

@@ -27,7 +27,7 @@ namespace LethalSmoking.Smoking
         {
             // Patches only when InputUtils is exactly 0.7.14, and only once; any other version is
             // left alone.
-            if (!Chainloader.PluginInfos["com.rune580.LethalCompanyInputUtils"].Metadata.Version.Equals(new Version(0, 7, 14)) ||
+            if (!Chainloader.PluginInfos[Plugin.InputUtilsGuid].Metadata.Version.Equals(new Version(0, 7, 14)) ||
                 compatibilityInstalled) return;
 
             try

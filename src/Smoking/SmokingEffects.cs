@@ -136,12 +136,12 @@ internal sealed class SmokingEffects {
             ashDrops = drops;
             if (distance < 7 * 7) Play(SmokingAudio.Get("ash"), .085f);
             if (emit && settings.EnableAshParticles.Value)
-                BeginAshBreak(tip + up * (ashLength * 2.25f),
+                BeginAshBreak(tip + up * (ashLength * MouthCigarette.Scale),
                     up,
-                    .081f * state.AshDropAmount * 2.25f);
+                    .081f * state.AshDropAmount * MouthCigarette.Scale);
         }
         // This runs every frame so a break in progress keeps following the attached end.
-        DrawAshBreak(tip + up * (ashLength * 2.25f), up, quality);
+        DrawAshBreak(tip + up * (ashLength * MouthCigarette.Scale), up, quality);
 
         Vector3 localTip = cigarette.InverseTransformPoint(tip);
         // The char band is at most .0032 long and shrinks near the end. For example, remaining .03
