@@ -79,15 +79,15 @@ internal sealed class PackMenu : MonoBehaviour
             ? inventory.inventorySlots[0].transform as RectTransform : null;
         var slotWidth = hudSlot
             ? Mathf.Clamp(hudSlot.rect.width, 56f, 82f) : 68f;
-        // With the fallback width 68, a slot is 59.2 × 39.4 and the step is 103.5. The tip is 40.2
-        // × 27.2, the base is 81.4 high and the panel is 98.9 high.
+        // With the fallback width 68, a slot is 59.2 × 39.4 and the step is 103.5. The close mark
+        // is 40.2 × 27.2, the base is 81.4 high and the panel is 98.9 high.
         var slotSize = new Vector2(slotWidth * 0.87f, slotWidth * 0.58f);
         var spacing = slotSize.x * 0.75f;
         var step = slotSize.x + spacing;
-        var tip = new Vector2(slotSize.x * 0.68f, slotSize.x * 0.46f);
-        var frontPadding = tip.y * 0.23f;
+        var closeSize = new Vector2(slotSize.x * 0.68f, slotSize.x * 0.46f);
+        var frontPadding = closeSize.y * 0.23f;
         var baseHeight = slotSize.y + 42f;
-        var panelHeight = baseHeight + Mathf.Max(0f, tip.y + frontPadding + 5f - 21f);
+        var panelHeight = baseHeight + Mathf.Max(0f, closeSize.y + frontPadding + 5f - 21f);
         panel.anchorMin = panel.anchorMax = new Vector2(0.5f, 0.465f);
         // The pivot sits in the middle of the base strip. The extra height above it holds the
         // close mark.
@@ -125,16 +125,16 @@ internal sealed class PackMenu : MonoBehaviour
 
         closeHitArea = MakeRect(panel, "Close pack");
         closeHitArea.anchorMin = closeHitArea.anchorMax = Vector2.one;
-        closeHitArea.sizeDelta = tip;
-        closeHitArea.anchoredPosition = -(tip * 0.5f + Vector2.one * frontPadding);
+        closeHitArea.sizeDelta = closeSize;
+        closeHitArea.anchoredPosition = -(closeSize * 0.5f + Vector2.one * frontPadding);
         closeFrame = AddImage(closeHitArea, Border);
         closeHitArea.gameObject.AddComponent<PackSlotBorder>().Thickness = 1.75f;
         closeHitArea.gameObject.AddComponent<PackPanelPerspective>().Panel = panel;
-        var strokeAngle = Mathf.Atan2(tip.y, tip.x) * Mathf.Rad2Deg;
+        var strokeAngle = Mathf.Atan2(closeSize.y, closeSize.x) * Mathf.Rad2Deg;
         for (var stroke = 0; stroke < closeStrokes.Length; stroke++)
         {
             var mark = MakeRect(closeHitArea, "Close stroke");
-            mark.sizeDelta = new Vector2(tip.magnitude * 0.64f, 1.95f);
+            mark.sizeDelta = new Vector2(closeSize.magnitude * 0.64f, 1.95f);
             mark.localRotation = Quaternion.Euler(0f, 0f, stroke == 0 ? strokeAngle : -strokeAngle);
             closeStrokes[stroke] = AddImage(mark, Border, null, true);
         }
